@@ -1,0 +1,24 @@
+using System.Windows;
+
+namespace GaldaTro.Orilla.Enoad.Windows
+{
+    /// <summary>
+    ///     Interaction logic for CdcWindow.xaml
+    /// </summary>
+    public partial class CdcWindow : Window
+    {
+        public CdcWindow()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Setting DialogResult closes a window opened with ShowDialog and makes that call return
+        /// true.
+        /// </summary>
+        private void ButtonOK_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+    }
+}

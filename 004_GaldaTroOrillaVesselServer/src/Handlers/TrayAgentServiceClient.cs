@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using GaldaTro.Orilla.Common.Enums;
+using GaldaTro.Orilla.Common.Models.Statistics;
+
+namespace GaldaTro.Orilla.Vessel.Server.Handlers
+{
+    /// <summary>
+    /// WCF client proxy for the tray channel. Endpoint and binding are built in code, so no config
+    /// file entry is needed; the address must match the host's base address plus
+    /// "TrayAgentService".
+    /// </summary>
+    public class TrayAgentServiceClient : ClientBase<ITrayAgentService>, ITrayAgentService, IDisposable
+    {
+        /// <summary>
+        /// MaxReceivedMessageSize is raised to int.MaxValue so large replies such as settings,
+        /// statistics or log lists are not rejected by the default size limit.
+        /// </summary>
+        public TrayAgentServiceClient()
+            : base(new System.ServiceModel.Description.ServiceEndpoint(
+                System.ServiceModel.Description.ContractDescription.GetContract(typeof(ITrayAgentService)),
+                new NetNamedPipeBinding() { MaxReceivedMessageSize = int.MaxValue }, 
+                new EndpointAddress("net.pipe://localhost/OrillaVesselServer/TrayAgentService")))
+        {
+        }
+
+        public string Ping()
+        {
+            // Each call runs inside its own operation context scope on this proxy's channel; the
+            // scope is disposed right after the call returns.
+            using (new OperationContextScope(Channel))
+            {
+                return this.Channel.Ping();
+            }
+        }
+
+        public VesselServerStatus GetServerStatus()
+        {
+            using (new OperationContextScope(Channel))
+            {
+                return this.Channel.GetServerStatus();
+            }
+        }
+
+        public VesselServerBackgroundStatus GetServerBackgroundStatus()
+        {
+            using (new OperationContextScope(Channel))
+            {
+                return this.Channel.GetServerBackgroundStatus();
+            }
+        }
+
+        public void Connect()
+        {
+            using (new OperationContextScope(Channel))
+                this.Channel.Connect();
+        }
+
+        public void Disconnect()
+        {
+            using (new OperationContextScope(Channel))
+                this.Channel.Disconnect();
+        }
+
+        /// <summary>
+        /// Returns two collections of file transfers as one tuple.
+        /// </summary>
+        public Tuple<ICollection<FileTransfer>, ICollection<FileTransfer>> GetFileTransfers()
+        {
+            using (new OperationContextScope(Channel))
+            {
+                return this.Channel.GetFileTransfers();
+            }
+        }
+
+        public MailboxStatistics GetMailboxStatistics()
+        {
+            using (new OperationContextScope(Channel))
+            {
+                return this.Channel.GetMailboxStatistics();
+            }
+        }
+
+        public QueueStatistics GetQueueStatistics()
+        {
+            using (new OperationContextScope(Channel))
+            {
+                return this.Channel.GetQueueStatistics();
+            }
+        }
+
+        public Settings GetSettings()
+        {
+            using (new OperationContextScope(Channel))
+                return this.Channel.GetSettings();
+        }
+
+        public void UpdateSettings(Settings settings)
+        {
+            using (new OperationContextScope(Channel))
+                this.Channel.UpdateSettings(settings);
+        }
+
+        public void ClearMessages()
+        {
+            using (new OperationContextScope(Channel))
+                this.Channel.ClearMessages();
+        }
+
+        public void SetBackupMode(bool activate)
+        {
+            using (new OperationContextScope(Channel))
+                this.Channel.SetBackupMode(activate);
+        }
+
+        public List<TaskRunLogItem> GetImportExportLogItems(long tenantUid, TaskType taskType, string taskId)
+        {
+            using (new OperationContextScope(Channel))
+                return this.Channel.GetImportExportLogItems(tenantUid, taskType, taskId);
+        }
+
+        /// <summary>
+        /// Dispose is empty, so disposing this client does not close the channel.
+        /// </summary>
+        public void Dispose()
+        { }
+    }
+}
