@@ -216,7 +216,7 @@ namespace GaldaTro.Orilla.Enoad
                 }
             }
             // Regla 2.4.4.3.D.6
-            ValidationHelper.RequireNotNull(notice.ArriveDepart.Contact.Email, "Email");
+            yield return ValidationHelper.RequireNotNull(notice.ArriveDepart.Contact.Email, "Email");
             // This mirrors the arrival block: a missing NextPort gives one message, and otherwise
             // each missing field is reported.
             if (notice.NoticeDetails.NoticeType == "Departure")
@@ -255,7 +255,7 @@ namespace GaldaTro.Orilla.Enoad
                     }
                     if (notice.ArriveDepart.NextPort.NextPortCountryCode != "US" && notice.ArriveDepart.NextPort.NextPortCode == null)
                     {
-                        yield return ValidationHelper.Error("If the field NoticeType is 'Arrival' and LastPortCountryCode is not 'US', then field NextPort is required.");
+                        yield return ValidationHelper.Error("If the field NoticeType is 'Departure' and NextPortCountryCode is not 'US', then field NextPortCode is required.");
                     }
                 }
             }
