@@ -72,12 +72,12 @@ namespace GaldaTro.Terminals
                 configure = true;
                 LogLine("A data connection is not configured yet.");
             }
-            else if (System.Text.RegularExpressions.Regex.IsMatch(response, "\r\n\\+CGDCONT: 7,\"IP\",\"[^\"]+\", ,0,1.+"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(response, "\r?\n\\+CGDCONT: 7,\"IP\",\"[^\"]+\", ,0,1.+"))
             {
                 configure = false;
                 LogLine("A data connection is already configured, but still needs to be activated.");
             }
-            else if (System.Text.RegularExpressions.Regex.IsMatch(response, "\r\n\\+CGDCONT: 7,\"IP\",\"[^\"]+\",\"[^\"]+\".*"))
+            else if (System.Text.RegularExpressions.Regex.IsMatch(response, "\r?\n\\+CGDCONT: 7,\"IP\",\"[^\"]+\",\"[^\"]+\".*"))
             {
                 ipAddress = GetIpAddress(response);
 
