@@ -65,11 +65,13 @@ namespace FrameworkClasses.Buffers {
 			int stillNeeded = _lengthToMove - _lengthAlreadyMoved;
 			// The copy runs backwards from the last byte so that no source byte is overwritten
 			// before it is copied. Both positions point at the last byte still to move, not one
-			// past it.
-			int idxTarget = _buffer.WriteOffset + _lengthToInsert - _lengthAlreadyMoved - 1;
+			// past it. The data ends at ReadOffset + RealCount (WriteOffset is an offset inside the
+			// last fragment, see DynamicBuffer).
+			int dataEnd = _buffer.ReadOffset + _buffer.RealCount;
+			int idxTarget = dataEnd + _lengthToInsert - _lengthAlreadyMoved - 1;
 			int targetBufferIndex = idxTarget / _buffer.InternalFragmentBufferSize;
 			int targetBufferOffset = idxTarget % _buffer.InternalFragmentBufferSize;
-			int idxSource = _buffer.WriteOffset - _lengthAlreadyMoved - 1;
+			int idxSource = dataEnd - _lengthAlreadyMoved - 1;
 			int sourceBufferIndex = idxSource / _buffer.InternalFragmentBufferSize;
 			int sourceBufferOffset = idxSource % _buffer.InternalFragmentBufferSize;
 
