@@ -2,7 +2,7 @@ namespace GaldaTro.Orilla.Common
 {
     /// <summary>
     /// Higher values are more severe, so a level can be filtered by comparing against a threshold
-    /// such as Informational (0).
+    /// such as Information (0).
     /// </summary>
     public enum MessageLevel
     {
@@ -19,7 +19,7 @@ namespace GaldaTro.Orilla.Common
         /// <summary>
         /// Something everyone should know has happened
         /// </summary>
-        Informational = 0,
+        Information = 0,
 
         /// <summary>
         /// Debugging messages

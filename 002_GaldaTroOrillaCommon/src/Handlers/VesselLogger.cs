@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using FrameworkClasses.Logging;
 using GaldaTro.Orilla.Common.Models.Protocols;
 
 namespace GaldaTro.Orilla.Common.Handlers

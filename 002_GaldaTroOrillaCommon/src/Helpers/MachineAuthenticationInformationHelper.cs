@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using FrameworkClasses.Exceptions;
 using FrameworkClasses.Helpers;
 
 namespace GaldaTro.Orilla.Common.Helpers

@@ -2,7 +2,6 @@ using System;
 using GaldaTro.Orilla.Common.Models.Messages;
 using FrameworkClasses.Helpers;
 using System.IO;
-using FrameworkClasses.Exceptions;
 
 namespace GaldaTro.Orilla.Common.Helpers
 {

@@ -1,7 +1,5 @@
 using System;
-using FrameworkClasses.Logger;
 using System.Windows.Threading;
-using FrameworkClasses.Exceptions;
 using FrameworkClasses.Helpers;
 using GaldaTro.Orilla.Common.Models.Configuration;
 

@@ -8,7 +8,6 @@ using FrameworkClasses.Helpers;
 using GaldaTro.Orilla.Common.Models.EventArgs;
 using FrameworkClasses.Containers;
 using AsyncSocketHandlerLib.Arguments;
-using GaldaTro.Orilla.Common.Models.Configuration.Server;
 using GaldaTro.Orilla.Common.Helpers;
 
 namespace GaldaTro.Orilla.Common.Models.Configuration
@@ -173,11 +172,11 @@ namespace GaldaTro.Orilla.Common.Models.Configuration
                 if (BufferHelpers.ByteArraysAreEqual(knownTenant.ClientConfiguration.GetSha256HashCodeBytes(), passwordHash))
                 {
                     tenant = knownTenant;
-                    return AuthenticationResult.Authenticated;
+                    return AuthenticationResult.Succeeded;
                 }
             }
             tenant = null;
-            return AuthenticationResult.Wrong;
+            return AuthenticationResult.BadCredentials;
         }
 
 

@@ -3,23 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Threading;
-using FrameworkClasses.DataModels;
 using System.IO;
 using FrameworkClasses.Helpers;
-using FrameworkClasses.Logger;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using AsyncSocketHandlerLib.Configuration;
 using Newtonsoft.Json;
 using GaldaTro.Orilla.Common.Helpers;
 using FrameworkClasses.Containers;
-using GaldaTro.Orilla.Common.Models.Configuration.Shared;
-using FrameworkClasses.Exceptions;
-using GaldaTro.Orilla.Common.Models.Configuration.User;
-using GaldaTro.Orilla.Common.Models.Configuration.Client;
-using GaldaTro.Orilla.Common.Models.Configuration.Version;
-using GaldaTro.Orilla.Common.Models.Repository;
-using GaldaTro.Orilla.Common.Services;
 
 namespace GaldaTro.Orilla.Common.Models.Configuration
 {

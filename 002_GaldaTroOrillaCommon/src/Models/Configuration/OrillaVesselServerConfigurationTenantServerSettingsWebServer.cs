@@ -69,7 +69,7 @@ namespace GaldaTro.Orilla.Common.Models.Configuration
                     if (this._fastCgiPort == value) return;
                     this._fastCgiPort = value;
                 }
-                this.TriggerOnPropertyChanged("FastCGIPort", value);
+                this.TriggerOnPropertyChanged(nameof(FastCgiPort), value);
             }
         }
 

@@ -1,5 +1,3 @@
-using FrameworkClasses.Boxcar;
-
 namespace GaldaTro.Orilla.Common.Models.FileManifests
 {
     /// <summary>

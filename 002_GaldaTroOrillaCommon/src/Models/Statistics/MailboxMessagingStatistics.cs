@@ -182,7 +182,7 @@ namespace GaldaTro.Orilla.Common.Models.Statistics
 					using (var memoryStream = new MemoryStream())
 					{
 						var mimePart = (MimePart)mimeEntity;
-						mimePart.ContentObject.DecodeTo(memoryStream);
+						mimePart.Content.DecodeTo(memoryStream);
 						memoryStream.Flush();
 
 						if (mimePart is TextPart)
@@ -221,7 +221,7 @@ namespace GaldaTro.Orilla.Common.Models.Statistics
 						if (attachment is MessagePart)
 							((MessagePart)attachment).Message.WriteTo(ms);
 						else
-							((MimePart)attachment).ContentObject.DecodeTo(ms);
+							((MimePart)attachment).Content.DecodeTo(ms);
 
 						ms.Flush();
 						attachementSize += ms.Length;

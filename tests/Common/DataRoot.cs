@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using GaldaTro.Orilla.Common.Helpers;
+
+namespace GaldaTro.Orilla.Tests.Common
+{
+    /// <summary>
+    /// The temporary data root of the test process. The configuration class reads the root once per
+    /// process, so the first caller sets ORILLA_VESSEL_ROOT and everyone keeps it.
+    /// </summary>
+    internal static class DataRoot
+    {
+        private static readonly object _SyncRoot = new object();
+
+        public static string Ensure()
+        {
+            lock (_SyncRoot)
+            {
+                if (Environment.GetEnvironmentVariable(OrillaFileSystemHelpers.VesselRootEnvironmentVariable) == null)
+                {
+                    Environment.SetEnvironmentVariable(OrillaFileSystemHelpers.VesselRootEnvironmentVariable, Path.Combine(Path.GetTempPath(), "orilla-tests-" + Guid.NewGuid().ToString("N")));
+                }
+
+                var root = OrillaFileSystemHelpers.GetOrillaVesselRootFolder();
+                Directory.CreateDirectory(root);
+                return root;
+            }
+        }
+    }
+}
