@@ -166,7 +166,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Service
 
                             try
                             {
-                                VesselServerStatus.Instance.AddMessage(Common.MessageLevel.Info, "General", "Vessel Server (service) has started.");
+                                VesselServerStatus.Instance.AddMessage(Common.MessageLevel.Information, "General", "Vessel Server (service) has started.");
                                 processManager.Startup();
                             }
                             finally
@@ -181,7 +181,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Service
                                 try
                                 {
                                     processManager.Shutdown();
-                                    VesselServerStatus.Instance.AddMessage(Common.MessageLevel.Info, "General", "Vessel Server (service) has stopped.");
+                                    VesselServerStatus.Instance.AddMessage(Common.MessageLevel.Information, "General", "Vessel Server (service) has stopped.");
                                     // Gives the shutdown and status message time to settle before
                                     // the logger stops; this counts against the 15 s asked for in
                                     // OnStop.

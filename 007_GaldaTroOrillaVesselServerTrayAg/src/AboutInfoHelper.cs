@@ -7,6 +7,7 @@ using GaldaTro.Orilla.Vessel.Server.Handlers;
 
 namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
 {
+    using Settings = GaldaTro.Orilla.Vessel.Server.Handlers.Settings;
     internal static class AboutInfoHelper
     {
         private const string AboutInfoFileName = "GaldaTro.Orilla.Vessel.Server.TrayAgent.AboutInfo.json";

@@ -35,7 +35,7 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
             Hide();
         }
 
-        protected override void OnActivated(EventArgs e)
+        protected override void OnActivated(System.EventArgs e)
         {
             base.OnActivated(e);
 

@@ -36,6 +36,7 @@ using ContextMenu = System.Windows.Controls.ContextMenu;
 
 namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
 {
+  using Settings = GaldaTro.Orilla.Vessel.Server.Handlers.Settings;
   public partial class MainWindow : IDisposable
   {
     private bool _closing;
@@ -203,7 +204,7 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
       CenterAndAutosizeForm(false);
     }
 
-    private void BackgroundServerStatusTimerOnTick(object sender, EventArgs e)
+    private void BackgroundServerStatusTimerOnTick(object sender, System.EventArgs e)
     {
       // The background tick and UpdateServerStatus share this lock so that only one of them talks
       // to the service at a time.
@@ -584,7 +585,7 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
 
     #endregion
 
-    private void trayIcon_DoubleClick(object sender, EventArgs e)
+    private void trayIcon_DoubleClick(object sender, System.EventArgs e)
     {
       OpenMainWindow();
     }
@@ -600,12 +601,12 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
       }
     }
 
-    private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
+    private void SystemEvents_DisplaySettingsChanged(object sender, System.EventArgs e)
     {
       CenterAndAutosizeForm(false);
     }
 
-    private void Window_Activated(object sender, EventArgs e)
+    private void Window_Activated(object sender, System.EventArgs e)
     {
       if (_skipActivation)
       {

@@ -9,6 +9,7 @@ using GaldaTro.Orilla.Common.Enums;
 
 namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
 {
+    using Settings = GaldaTro.Orilla.Vessel.Server.Handlers.Settings;
     public partial class SettingsWindow
     {
         private const string ButtonSetAsBackupPcActivate = "Activate as backup PC";
@@ -275,13 +276,13 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
 
             if (window.ShowDialog().GetValueOrDefault())
             {
-                // The list is cleared first and leaveOld is false, so the result holds exactly the
+                // The list is cleared first and keepExistingItems is false, so the result holds exactly the
                 // profiles from the edited copy, matched by Id.
                 Tenant.ServerSettings.VesselServer.TerminalProfiles.Clear();
                 Tenant.ServerSettings.VesselServer.TerminalProfiles.Update(new FrameworkClasses.Containers.ThreadSafeList<OrillaVesselServerConfigurationTenantServerSettingsTerminalProfile>(terminalProfilesCopy),
                                                                             matchCallback: (item1, item2) => { return item1.Id == item2.Id; },
                                                                             updateCallback: (item1, item2) => { item1.Update(item2); },
-                                                                            leaveOld: false);
+                                                                            keepExistingItems: false);
                 // The previous selection is restored by id. If that profile was deleted, the combo
                 // box falls back to TCP/IP.
                 LoadComboBox(Tenant, selectedProfileId);

@@ -64,11 +64,11 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
 
             switch (_taskType)
             {
-                case TaskType.Import:
+                case TaskType.FileImport:
                     LabelTaskTypeValue.Content = "Import";
                     break;
 
-                case TaskType.Export:
+                case TaskType.FileExport:
                     LabelTaskTypeValue.Content = "Export";
                     break;
                 default:
@@ -127,7 +127,7 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
                 ListViewRunAttachments.ItemsSource = item.Attachments;
 
                 // Only export runs show attachment and message totals in the heading.
-                LabelRunAttachments.Content = _taskType == TaskType.Export ? $"Attachments [{item.AttachmentCount} total spread over {item.MessageCount} message(s)]" : "Attachments";
+                LabelRunAttachments.Content = _taskType == TaskType.FileExport ? $"Attachments [{item.AttachmentCount} total spread over {item.MessageCount} message(s)]" : "Attachments";
             }
             else
                 MessageBox.Show("Error: Could not convert item to valid type", "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);

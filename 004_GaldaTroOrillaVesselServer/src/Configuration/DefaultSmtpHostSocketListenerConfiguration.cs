@@ -172,7 +172,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Configuration
       Configuration_OnUpdated( null, null );
     }
 
-    private void Configuration_OnUpdated( object sender, EventArgs e )
+    private void Configuration_OnUpdated( object sender, System.EventArgs e )
     {
       OrillaVesselServerConfigurationTenant t = _configuration.Tenant;
 

@@ -97,7 +97,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 // again.
                 if (_activeTerminalProfile == null)
                 {
-                    uint terminalProfileId = Settings.Default.TerminalProfileId;
+                    uint terminalProfileId = Server.Settings.Default.TerminalProfileId;
                     // Profile id 0 means no terminal is configured, and the link is assumed to be
                     // up.
                     if (terminalProfileId == 0)

@@ -9,7 +9,6 @@ using System.Security;
 using System.Threading;
 using AsyncSocketHandlerLib.Logging;
 using FrameworkClasses.Helpers;
-using LumiSoft.Net.Base64;
 using GaldaTro.Orilla.Common;
 using GaldaTro.Orilla.Common.Enums;
 using GaldaTro.Orilla.Common.Helpers;
@@ -243,7 +242,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 {
                     Log("No mail is sent, because the file export is configured to only send a mail when files are changed.");
                     
-                    VesselServerStatus.Instance.AddMessage(MessageLevel.None, "FileExport", $"Handled file export '{FileExport.Name}' ({FileExport.Id}): no message needs to be sent.", null);
+                    VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "FileExport", $"Handled file export '{FileExport.Name}' ({FileExport.Id}): no message needs to be sent.", null);
 
                     return;
                 }
@@ -322,18 +321,18 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 {
                     if (isInitialDryRun)
                     {
-                        VesselServerStatus.Instance.AddMessage(MessageLevel.None, "FileExport", $"Handled file export '{FileExport.Name}' ({FileExport.Id}): Initial dry run successful. No messages sent. {filesToAttach.Count} file{(filesToAttach.Count == 1 ? "" : "s")} handled.", null);
+                        VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "FileExport", $"Handled file export '{FileExport.Name}' ({FileExport.Id}): Initial dry run successful. No messages sent. {filesToAttach.Count} file{(filesToAttach.Count == 1 ? "" : "s")} handled.", null);
                     }
                     else
                     {
-                        VesselServerStatus.Instance.AddMessage(MessageLevel.None, "FileExport", $"Handled file export '{FileExport.Name}' ({FileExport.Id}): successfully sent {sentMessages} message{(sentMessages == 1 ? "" : "s")} containing a total of {filesToAttach.Count} file{(filesToAttach.Count == 1 ? "" : "s")}.", null);
+                        VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "FileExport", $"Handled file export '{FileExport.Name}' ({FileExport.Id}): successfully sent {sentMessages} message{(sentMessages == 1 ? "" : "s")} containing a total of {filesToAttach.Count} file{(filesToAttach.Count == 1 ? "" : "s")}.", null);
                     }
 
                     try
                     {
                         switch (FileExport.GetAfterExportAction())
                         {
-                            case AfterExportAction.Nothing:
+                            case AfterExportAction.None:
                                 break;
 
                             case AfterExportAction.Delete:

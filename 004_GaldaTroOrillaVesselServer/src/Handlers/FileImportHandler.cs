@@ -71,7 +71,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             Logger.LogThreadInfoMessage(string.Format("FileImportHandler | {0}", line));
         }
 
-        private void TenantsConfigurationOnOnUpdated(object sender, EventArgs eventArgs)
+        private void TenantsConfigurationOnOnUpdated(object sender, System.EventArgs eventArgs)
         {
             if (!Started)
                 return;

@@ -234,7 +234,7 @@ public class FileImportTask
                             Log("Processed message successfully.");
 
                             VesselServerStatus.Instance.AddMessage(
-                                    MessageLevel.Info,
+                                    MessageLevel.Information,
                                     "FileImport",
                                     string.Format("Handled message for file import '{0}' ({1}): successfully saved {2} file{3}.",
                                     FileImport.Name,
@@ -248,7 +248,7 @@ public class FileImportTask
                                 var tr = new TaskRunLogItem
                                 {
                                     TaskId = FileImport.Id.ToString(),
-                                    TaskType = Common.Enums.TaskType.ImportExport,
+                                    TaskType = Common.Enums.TaskType.FileImport,
                                     DateTime = DateTime.UtcNow
                                 };
                                 tr.SetMetaData("attachments", attachments);
@@ -263,7 +263,7 @@ public class FileImportTask
                                 trlh.WriteToDisk();
 
                                 RunLogApiRequest.AddToQueue(Tenant.TenantUid,
-                                        Common.Enums.TaskType.ImportExport,
+                                        Common.Enums.TaskType.FileImport,
                                         new RunLogApiRequest.Item
                                         {
                                             Id = FileImport.Id.ToString(),
@@ -317,7 +317,7 @@ public class FileImportTask
                     var exceptionResult = new TaskRunLogItem
                     {
                         TaskId = FileImport.Id.ToString(),
-                        TaskType = Common.Enums.TaskType.ImportExport,
+                        TaskType = Common.Enums.TaskType.FileImport,
                         DateTime = DateTime.UtcNow,
                         Exception = ex.Message
                     };
@@ -530,7 +530,7 @@ public class FileImportTask
         {
             using (var stream = File.Create(file))
             {
-                attachment.ContentObject.DecodeTo(stream);
+                attachment.Content.DecodeTo(stream);
             }
 
             Log("Saved attachment successfully.");

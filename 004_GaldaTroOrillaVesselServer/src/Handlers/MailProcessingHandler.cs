@@ -22,6 +22,7 @@ using GaldaTro.Orilla.Common.Handlers;
 using GaldaTro.Orilla.Common.Helpers;
 using GaldaTro.Orilla.Common.Models;
 using GaldaTro.Orilla.Common.Models.Configuration;
+using GaldaTro.Orilla.Common.Models.EventArgs;
 using GaldaTro.Orilla.Common.Models.FileManifests;
 using GaldaTro.Orilla.Common.Models.Messages;
 using GaldaTro.Orilla.Common.Models.Statistics;
@@ -595,11 +596,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 			}
 			switch (vesselFolderType)
 			{
-				case VesselFolderType.ServerTenantOutQueueNormalFolder:
+				case VesselFolderType.EnabledTenantNormalOutQueue:
 				{
-					// In the normal queue the content file decides whether to force a connection.
-					// In the priority queue the manifest does.
-					bool forceConnection = orillaFileType == OrillaFileType.Email && ShouldForceConnection(
+					// In both out queues the content file decides whether to force a connection.
+					bool forceConnection = orillaFileType == OrillaFileType.MessageFile && ShouldForceConnection(
 						tenant.ServerSettings.ShoreServer,
 						OrillaFileSystemHelpers.GetOrillaVesselTenantOutQueueFolder(tenant.TenantUid),
 						e.FileInfo.FullName,
@@ -611,9 +611,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 					MailProcessingHandler.OnTenantNormalOutQueueFileAvailable?.Invoke(sender, eventArgs);
 					return;
 				}
-				case VesselFolderType.ServerTenantOutQueuePriorityFolder:
+				case VesselFolderType.EnabledTenantPriorityOutQueue:
 				{
-					bool forceConnection = orillaFileType == OrillaFileType.EmailManifest && ShouldForceConnection(
+					bool forceConnection = orillaFileType == OrillaFileType.MessageFile && ShouldForceConnection(
 						tenant.ServerSettings.ShoreServer,
 						OrillaFileSystemHelpers.GetOrillaVesselTenantOutQueueFolder(tenant.TenantUid),
 						e.FileInfo.FullName,
@@ -624,13 +624,13 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 					MailProcessingHandler.OnTenantPriorityOutQueueFileAvailable?.Invoke(sender, eventArgs);
 					return;
 				}
-				case VesselFolderType.ServerTenantOutQueueHoldFolder:
+				case VesselFolderType.EnabledTenantOutQueueHold:
 					// Calling this in a hold-folder event starts or renews the two-minute hold
 					// timer. CheckForExpiredHoldQueueTasks moves the file back only after that
 					// timer expires.
 					TaskHelpers.NotLockedOrExpired("holdqueue", e.FileInfo.FullName, TimeSpan.FromMinutes(2.0), false);
 					return;
-				case VesselFolderType.ServerTenantInQueueFolder:
+				case VesselFolderType.EnabledTenantInQueue:
 					break;
 				default:
 					return;
@@ -640,10 +640,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 				// A change to a content file is turned into its manifest path, e.g.
 				// "x.content.msg" becomes "x.content.msg.manifest.json". A changed manifest is
 				// queued with its own path.
-				case OrillaFileType.EmailManifest:
+				case OrillaFileType.MessageFile:
 					QueueInQueueDelivery(tenant, string.Format("{0}.manifest.json", e.FileInfo.FullName));
 					break;
-				case OrillaFileType.Email:
+				case OrillaFileType.MessageFileManifestThatHasMsg:
 					QueueInQueueDelivery(tenant, e.FileInfo.FullName);
 					break;
 			}
@@ -865,7 +865,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 // News items are merged by Id, then about info and tenant are updated, and the
                 // whole configuration is saved once.
                 tenant.Update(newSettings.Tenant);
-                _configuration.Update();
+                _configuration.Update(null);
                 _configuration.Save();
 
                 bool hasChanged = SerializationHelpers.ToJson(tenant) != json;
@@ -1283,9 +1283,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 					return;
 				}
 
-				// The resolved type must be Email, and neither file may still be in use. Otherwise
-				// the file is retried after 10 s, because the writer may still be busy.
-				if (orillaFileType != OrillaFileType.Email || FileSystemHelpers.FileIsInUse(manifestFilePath) || FileSystemHelpers.FileIsInUse(originalFilePath))
+				// The resolved type must be a manifest whose content file exists, and neither file
+				// may still be in use. Otherwise the file is retried after 10 s, because the writer
+				// may still be busy.
+				if (orillaFileType != OrillaFileType.MessageFileManifestThatHasMsg || FileSystemHelpers.FileIsInUse(manifestFilePath) || FileSystemHelpers.FileIsInUse(originalFilePath))
 				{
 					taskInfo.UnLock(TimeSpan.FromSeconds(10));
 					return;
@@ -1732,6 +1733,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 			// TryLock fails while a session is running, so a second connection is never started
 			// for the same queue.
 			if (!TaskHelpers.TryLock(@"OrillaClient", tenantQueueOutFolder, out taskInfo)) return;
+			bool dataConnectionRequested = false;
 			try
 			{
 				if (!force && !taskInfo.IsExpired())
@@ -1764,13 +1766,16 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 					taskInfo.UnLock(TimeSpan.FromSeconds(tenant.ServerSettings.ShoreServer.IntervalSeconds));
 					return;
 				}
+				dataConnectionRequested = true;
 
 				SocketHandlerBase socketHandler;
 				_orillaClientPool.Pop(out socketHandler);
 
 				if (socketHandler == null)
 				{
-					// No free socket handler: the next attempt is allowed after 10 s.
+					// No free socket handler: the data connection is released and the next
+					// attempt is allowed after 10 s.
+					DataConnectionHelper.UnrequestDataConnection(_applicationLogger, @"ShoreServer");
 					taskInfo.UnLock(TimeSpan.FromSeconds(10));
 					return;
 				}
@@ -1807,6 +1812,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 			catch (Exception e)
 			{
 				_applicationLogger.LogException(e, @"An error occurred while connecting to the shore server.");
+				if (dataConnectionRequested)
+				{
+					DataConnectionHelper.UnrequestDataConnection(_applicationLogger, @"ShoreServer");
+				}
 				taskInfo.UnLock(TimeSpan.FromSeconds(tenant.ServerSettings.ShoreServer.IntervalSeconds));
 			}
 		}
@@ -1954,7 +1963,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 									OrillaVesselServerConfigurationTenantMailbox orillaVesselServerConfigurationTenantMailbox;
 									// Only files that are not in a recognised inbox folder and not
 									// in any configured mailbox's folder count as orphaned.
-									if (OrillaFileSystemHelpers.GetOrillaVesselFolderTypeByFilePath(fileName, _configuration, out fileTenant) != VesselFolderType.ServerTenantInboxFolder && !_configuration.FindMailboxByInboxFolderName(Path.GetFileName(Path.GetDirectoryName(fileName)), out orillaVesselServerConfigurationTenantMailbox))
+									if (OrillaFileSystemHelpers.GetOrillaVesselFolderTypeByFilePath(fileName, _configuration, out fileTenant) != VesselFolderType.EnabledTenantInboxKnown && !_configuration.FindMailboxByInboxFolderName(Path.GetFileName(Path.GetDirectoryName(fileName)), out orillaVesselServerConfigurationTenantMailbox))
 									{
 										FileInfo fileInfo = new FileInfo(fileName);
 										if (DateTime.UtcNow - fileInfo.CreationTimeUtc > TimeSpan.FromDays(2.0))
@@ -1993,7 +2002,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 								try
 								{
 									OrillaVesselServerConfigurationTenant orillaVesselServerConfigurationTenant;
-									if (OrillaFileSystemHelpers.GetOrillaVesselFolderTypeByFilePath(fileName3, this._configuration, out orillaVesselServerConfigurationTenant) == VesselFolderType.ServerTenantInboxFolder)
+									if (OrillaFileSystemHelpers.GetOrillaVesselFolderTypeByFilePath(fileName3, this._configuration, out orillaVesselServerConfigurationTenant) == VesselFolderType.EnabledTenantInboxKnown)
 									{
 										// The target path is the same folder and file name as the
 										// source.

@@ -14,7 +14,6 @@ using GaldaTro.Orilla.Common.Models.Configuration;
 using GaldaTro.Orilla.Common.Models.Messages;
 using GaldaTro.Orilla.Common.Models.Protocols;
 using GaldaTro.Orilla.Vessel.Server.EventArgs;
-using GaldaTro.Orilla.Vessel.Server.Imap.Handlers;
 using GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper;
 using System;
 using System.Collections.Generic;
@@ -41,8 +40,6 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             object pool = null)
             : base(kernel, memoryConfiguration, memoryManager, serviceName, logger, tenant, pool)
         {
-            // KeepAlive is read from the tenant's settings once, at construction.
-            KeepAlive = tenant.ServerSettings.ShoreServer.KeepConnectionAlive;
         }
 
         protected override void SetupHandlers()
@@ -77,7 +74,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 VesselServerStatus.Instance.PendingConnectRequest = false;
                 ConnectionRequests.ConnectRequested = false;
 
-                VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "ShoreServer", "A connection with Shore Server was successfully established.", null);
+                VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "ShoreServer", "A connection with Shore Server was successfully established.", null);
 
                 // Mailbox info requests are only queued after the login has succeeded. This runs
                 // after the status flags are updated, so the connection counts as established
@@ -131,7 +128,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
                 var message = new Message()
                 {
-                    Name = nameof(OrillaAction.RequestMailboxInfo),
+                    Name = MessageNames.RequestMailboxInfo,
                     Payload = payload,
                 };
 
@@ -161,7 +158,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 // the in-queue folder is cleaned before any backup content is processed.
                 CheckForRestart();
 
-                VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "ShoreServer", "The connection with Shore Server was closed.", null);
+                VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "ShoreServer", "The connection with Shore Server was closed.", null);
             }
             else
             {
@@ -235,7 +232,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             CleanupInqueue();
             CheckForRestart();
 
-            VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "ShoreServer", "The connection with Shore Server was disconnected.", null);
+            VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "ShoreServer", "The connection with Shore Server was disconnected.", null);
         }
 
         private void CheckForRestart()
@@ -396,7 +393,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             {
                 ConnectionRequests.DisconnectRequested = false;
 
-                AddMessage(channelData, MessageLevel.Info, "ShoreServer", "A disconnect was requested. The connection with Shore Server will now be closed.");
+                AddMessage(channelData, MessageLevel.Information, "ShoreServer", "A disconnect was requested. The connection with Shore Server will now be closed.");
                 EndSession(channelData, MpxSocketDisconnectReason.ServerRequest);
             }
         }
@@ -407,9 +404,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         {
             var channelInfo = channelData.GetChannelInfo();
 
-            // MessageLevel.Any is used for debug messages. The channel info is put before the text
+            // MessageLevel.Debug is used for debug messages. The channel info is put before the text
             // without a separator.
-            VesselServerStatus.Instance.AddMessage(MessageLevel.Any, category, $"{channelInfo}{message}", additionalDetails);
+            VesselServerStatus.Instance.AddMessage(MessageLevel.Debug, category, $"{channelInfo}{message}", additionalDetails);
         }
 
         protected override void AddMessage(MpxChannelData channelData, MessageLevel level, string category, string message, string additionalDetails = null)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace GaldaTro.Orilla.Vessel.Server.Handlers
@@ -40,6 +41,11 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             htmlRoot = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\web\\root\\";
             phpRoot = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\web\\php\\";
             phpCGIPath = phpRoot + "php-cgi.exe";
+            // Without that bundled build, php-cgi is taken from the PATH (e.g. /usr/bin/php-cgi).
+            if (!File.Exists(phpCGIPath))
+            {
+                phpCGIPath = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator).Select(folder => folder + Path.DirectorySeparatorChar + "php-cgi").FirstOrDefault(File.Exists) ?? phpCGIPath;
+            }
         }
 
         private void GetSystemInformation()
@@ -56,8 +62,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 WbemDirectory = SystemDirectory + @"\wbem";
             }
             // Drive root such as "C:\" is reduced to "C:" below, the form expected for a drive
-            // variable.
-            SystemDrive = Path.GetPathRoot(Environment.SystemDirectory);
+            // variable. Where there is no system folder (Mono gives an empty one) it stays empty.
+            SystemDrive = Environment.SystemDirectory.Length > 0 ? Path.GetPathRoot(Environment.SystemDirectory) : "";
             if (SystemDrive.EndsWith("\\"))
             {
                 SystemDrive = SystemDrive.Replace("\\", "");

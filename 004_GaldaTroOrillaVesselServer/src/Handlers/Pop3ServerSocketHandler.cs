@@ -329,7 +329,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 return;
             }
 
-            VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "Pop3Server", $"A mail client has successfully connected to the POP3 server (user '{_userMailbox.PrimaryAccount}').");
+            VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "Pop3Server", $"A mail client has successfully connected to the POP3 server (user '{_userMailbox.PrimaryAccount}').");
             _isAuthenticated = true;
             TaskHelpers.ClearOutCurrentlyActiveExpiration("Pop3MailBoxAuthentication", _userName);
             InitializeTransaction();
@@ -769,7 +769,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 SendLine(e, false, "some deleted messages not removed");
             }
 
-            VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "Pop3Server", "The mail client has disconnected from the POP3 server.");
+            VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "Pop3Server", "The mail client has disconnected from the POP3 server.");
         }
 
 #endregion
@@ -821,12 +821,12 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                     break;
 
                 case Pop3ServerSocketHandlerState.DelayingPass:
-                    await TaskEx.Delay(TimeSpan.FromSeconds(5));
+                    await Task.Delay(TimeSpan.FromSeconds(5));
                     OnRequest_WaitingForPASS_Authenticate(e);
                     break;
 
                 case Pop3ServerSocketHandlerState.DelayingApop:
-                    await TaskEx.Delay(TimeSpan.FromSeconds(5));
+                    await Task.Delay(TimeSpan.FromSeconds(5));
                     OnRequest_WaitingForAPOP_Authenticate(e);
                     break;
 
@@ -864,7 +864,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         private async Task _OnHandleAsyncAction_SendingHELO(object sender, HandleSocketBEventArgs e)
         {
             var hostname = Dns.GetHostName();
-            await TaskEx.Delay(1);
+            await Task.Delay(1);
             _serverTimestamp = $"<{DateTimeHelper.DateToApopDateThingy(DateTime.Now)}@{hostname}>";
             SetState(Pop3ServerSocketHandlerState.AuthRequest);
             SendLine(e, true, $"GaldaTro Orilla POP3 server ready {_serverTimestamp}");
@@ -874,13 +874,13 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         {
             SetActivityTimestamp();
 
-            if (_state == Pop3ServerSocketHandlerState.None)
+            if (_state == Pop3ServerSocketHandlerState.CheckingForTransportSecurity)
             {
                 _OnHandleReceive_CheckForTransportSecurity(e);
                 return;
             }
 
-            if (e.RxBuffer.Length > MemoryConfiguration.ReceiveBufferSize)
+            if (e.RxBuffer.Count > MemoryConfiguration.ReceiveBufferSize)
             {
                 throw new InvalidDataException();
             }
@@ -1057,7 +1057,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             _OnHandleSend(sender, e);
         }
 
-        private void _OnHandleReset(object sender, EventArgs e)
+        private void _OnHandleReset(object sender, System.EventArgs e)
         {
             _currentRetrievingManifest = null;
             _currentRetrievingFile = string.Empty;
@@ -1281,7 +1281,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
                     _deletedFiles.RemoveAt(x);
                     SecurityLogger.LogMessageActivity("User has deleted message using POP3", manifest, manifestPath);
-                    VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "Pop3Server", $"Message {manifest.MessageId} was deleted from the POP3 server.", _userMailbox.CrewMailbox && !Debugger.IsAttached ? "No additional details are available, because this message belongs to a crew mailbox." : manifest.ToAdditionalDetailsString());
+                    VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "Pop3Server", $"Message {manifest.MessageId} was deleted from the POP3 server.", _userMailbox.CrewMailbox && !Debugger.IsAttached ? "No additional details are available, because this message belongs to a crew mailbox." : manifest.ToAdditionalDetailsString());
                 }
 
                 return updateFailures == 0;

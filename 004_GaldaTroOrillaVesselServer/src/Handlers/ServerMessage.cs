@@ -1,7 +1,5 @@
 using System;
 using GaldaTro.Orilla.Common;
-using System.Windows;
-using System.Windows.Media;
 
 namespace GaldaTro.Orilla.Vessel.Server.Handlers
 {
@@ -35,15 +33,15 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 if (this.Level == MessageLevel.Error)
                 {
                     // Colour values are returned as "#AARRGGBB" strings for binding in the view.
-                    return System.Windows.Media.Colors.Red.ToString();
+                    return "#FFFF0000";
                 }
                 else if (this.Level == MessageLevel.Warning)
                 {
-                    return System.Windows.Media.Colors.Orange.ToString();
+                    return "#FFFFA500";
                 }
                 else if (this.Level == MessageLevel.Debug)
                 {
-                    return System.Windows.Media.Colors.DarkGray.ToString();
+                    return "#FFA9A9A9";
                 }
                 else if (this.AdditionalDetails != null)
                 {
@@ -51,7 +49,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 }
                 else
                 {
-                    return System.Windows.Media.Colors.Black.ToString();
+                    return "#FF000000";
                 }
             }
         }
@@ -60,17 +58,17 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         /// Messages carrying additional details are emphasised, matching the special colour used
         /// for them.
         /// </summary>
-        public FontWeight MessageFontWeight
+        public string MessageFontWeight
         {
             get
             {
                 if (this.AdditionalDetails == null)
                 {
-                    return FontWeights.Normal;
+                    return "Normal";
                 }
                 else
                 {
-                    return FontWeights.SemiBold;
+                    return "SemiBold";
                 }
             }
         }

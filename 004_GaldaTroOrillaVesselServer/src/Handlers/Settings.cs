@@ -1,5 +1,4 @@
 using GaldaTro.Orilla.Common.Models.Configuration;
-using GaldaTro.Orilla.Common.TerminalCommunication;
 
 namespace GaldaTro.Orilla.Vessel.Server.Handlers
 {

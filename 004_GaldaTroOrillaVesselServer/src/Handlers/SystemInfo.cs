@@ -13,6 +13,7 @@ using GaldaTro.Orilla.Common.Models.Messages;
 using CpuInfo = GaldaTro.Orilla.Common.Models.Messages.CpuInfo;
 using DriveInfo = GaldaTro.Orilla.Common.Models.Messages.DriveInfo;
 using MemoryInfo = GaldaTro.Orilla.Common.Models.Messages.MemoryInfo;
+using SystemInformation = GaldaTro.Orilla.Common.Models.Messages.SystemInformation;
 
 namespace GaldaTro.Orilla.Vessel.Server.Handlers;
 

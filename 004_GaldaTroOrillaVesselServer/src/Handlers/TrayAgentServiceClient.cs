@@ -29,7 +29,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         {
             // Each call runs inside its own operation context scope on this proxy's channel; the
             // scope is disposed right after the call returns.
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
             {
                 return this.Channel.Ping();
             }
@@ -37,7 +37,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         public VesselServerStatus GetServerStatus()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
             {
                 return this.Channel.GetServerStatus();
             }
@@ -45,7 +45,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         public VesselServerBackgroundStatus GetServerBackgroundStatus()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
             {
                 return this.Channel.GetServerBackgroundStatus();
             }
@@ -53,13 +53,13 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         public void Connect()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 this.Channel.Connect();
         }
 
         public void Disconnect()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 this.Channel.Disconnect();
         }
 
@@ -68,7 +68,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         /// </summary>
         public Tuple<ICollection<FileTransfer>, ICollection<FileTransfer>> GetFileTransfers()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
             {
                 return this.Channel.GetFileTransfers();
             }
@@ -76,7 +76,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         public MailboxStatistics GetMailboxStatistics()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
             {
                 return this.Channel.GetMailboxStatistics();
             }
@@ -84,7 +84,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         public QueueStatistics GetQueueStatistics()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
             {
                 return this.Channel.GetQueueStatistics();
             }
@@ -92,31 +92,31 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         public Settings GetSettings()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 return this.Channel.GetSettings();
         }
 
         public void UpdateSettings(Settings settings)
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 this.Channel.UpdateSettings(settings);
         }
 
         public void ClearMessages()
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 this.Channel.ClearMessages();
         }
 
         public void SetBackupMode(bool activate)
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 this.Channel.SetBackupMode(activate);
         }
 
         public List<TaskRunLogItem> GetImportExportLogItems(long tenantUid, TaskType taskType, string taskId)
         {
-            using (new OperationContextScope(Channel))
+            using (new OperationContextScope(InnerChannel))
                 return this.Channel.GetImportExportLogItems(tenantUid, taskType, taskId);
         }
 

@@ -111,9 +111,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         public void StartAll()
         {
             // In backup mode none of the services start; only the tray channel and the logger run.
-            if (Settings.Default.BackupModeActive == true)
+            if (Server.Settings.Default.BackupModeActive == true)
             {
-                VesselServerStatus.Instance.AddMessage(MessageLevel.Info, "General", $"Orilla Mail Services not starting because backup mode is active");
+                VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "General", $"Orilla Mail Services not starting because backup mode is active");
                 return;
             }
 

@@ -188,7 +188,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             // Reading the level resets it, so each new message is reported to the tray only once.
             // This is not under the message lock, so a level set between the read and the reset is
             // lost.
-            this.HighestNewTrayMessageLevel = MessageLevel.None;
+            this.HighestNewTrayMessageLevel = MessageLevel.Information;
 
             return status;
         }

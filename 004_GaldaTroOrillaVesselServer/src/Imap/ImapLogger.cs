@@ -20,7 +20,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap
             _serviceLogger = serviceLogger;
         }
 
-        public void LogMessage(string message, string additionalDetails = null, MessageLevel messageLevel = MessageLevel.Info, bool logToTray = true, bool logToFile = true)
+        public void LogMessage(string message, string additionalDetails = null, MessageLevel messageLevel = MessageLevel.Information, bool logToTray = true, bool logToFile = true)
         {
             if (logToTray)
             {

@@ -101,17 +101,17 @@ namespace GaldaTro.Orilla.Vessel.Server.Service.IoC
             Bind<ILoggingConfiguration>().To<AutoLoadedOrillaVesselServerConfiguration>();
 
             // Per listener instance schemed socket listener configurations.
-            Bind<ISocketListenerConfiguration>().To<DefaultSmtpHostSocketListenerConfiguration>().InSingletonScope().WhenAnyAncestorNamed("SmtpHost");
-            Bind<ISocketListenerConfiguration>().To<DefaultPop3HostSocketListenerConfiguration>().InSingletonScope().WhenAnyAncestorNamed("Pop3Host");
+            Bind<ISocketListenerConfiguration>().To<DefaultSmtpHostSocketListenerConfiguration>().WhenAnyAncestorNamed("SmtpHost").InSingletonScope();
+            Bind<ISocketListenerConfiguration>().To<DefaultPop3HostSocketListenerConfiguration>().WhenAnyAncestorNamed("Pop3Host").InSingletonScope();
             // The OrillaClient pool is resolved only when an ancestor in the request is named
             // OrillaClient, which the named pool binding above supplies.
-            Bind<ISocketHandlerPoolConfiguration>().To<DefaultOrillaClientPoolConfiguration>().InSingletonScope().WhenAnyAncestorNamed("OrillaClient");
+            Bind<ISocketHandlerPoolConfiguration>().To<DefaultOrillaClientPoolConfiguration>().WhenAnyAncestorNamed("OrillaClient").InSingletonScope();
 
             // The same default listener configuration classes also serve as pool configurations,
             // so each host's listener and pool are configured from one type, but each binding
             // keeps its own singleton instance.
-            Bind<ISocketHandlerPoolConfiguration>().To<DefaultSmtpHostSocketListenerConfiguration>().InSingletonScope().WhenAnyAncestorNamed("SmtpHost");
-            Bind<ISocketHandlerPoolConfiguration>().To<DefaultPop3HostSocketListenerConfiguration>().InSingletonScope().WhenAnyAncestorNamed("Pop3Host");
+            Bind<ISocketHandlerPoolConfiguration>().To<DefaultSmtpHostSocketListenerConfiguration>().WhenAnyAncestorNamed("SmtpHost").InSingletonScope();
+            Bind<ISocketHandlerPoolConfiguration>().To<DefaultPop3HostSocketListenerConfiguration>().WhenAnyAncestorNamed("Pop3Host").InSingletonScope();
 
             
 

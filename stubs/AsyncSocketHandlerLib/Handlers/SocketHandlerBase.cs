@@ -184,6 +184,11 @@ namespace AsyncSocketHandlerLib.Handlers
         }
 
         /// <summary>
+        /// Gets the local end point of the connection, or null when there is none.
+        /// </summary>
+        protected EndPoint LocalEndPoint => this._socket?.LocalEndPoint;
+
+        /// <summary>
         /// Gets the monotonic clock the timestamps of the handlers are taken from.
         /// </summary>
         protected static HandlerTimer Timer { get; } = new HandlerTimer();

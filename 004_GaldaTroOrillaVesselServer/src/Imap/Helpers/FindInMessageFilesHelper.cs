@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using GaldaTro.Orilla.Common.Files;
 
 namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
 {

@@ -2,13 +2,13 @@ using AsyncSocketHandlerLib.Logging;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using GaldaTro.Orilla.Common.Files;
 using System.Linq;
 using GaldaTro.Orilla.Common.Helpers;
 using GaldaTro.Orilla.Common.Models.Configuration;
 using GaldaTro.Orilla.Vessel.Server.Imap.Enums;
 using GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper;
 using GaldaTro.Orilla.Vessel.Server.Imap.Models;
+using Ninject;
 
 namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
 {
@@ -21,6 +21,20 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
         private readonly IMailboxHelper _mailboxes;
         private readonly IServiceLogger _serviceLogger;
         private readonly OrillaFileType[] _validFileTypes;
+
+        /// <summary>
+        /// Creates the helper. It indexes only messages whose .msg file is present, announced by
+        /// their manifest or by the .msg file itself.
+        /// </summary>
+        [Inject]
+        public ImapHelper(AutoLoadedOrillaVesselServerConfiguration configuration, ImapFolderHelper imapFolderHelper, IMailboxHelper mailboxes, IServiceLogger serviceLogger)
+        {
+            _configuration = configuration;
+            _imapFolderHelper = imapFolderHelper;
+            _mailboxes = mailboxes;
+            _serviceLogger = serviceLogger;
+            _validFileTypes = new[] { OrillaFileType.MessageFileManifestThatHasMsg, OrillaFileType.MessageFile };
+        }
 
         /// <summary>
         /// Returns -1 for a missing file; the cast to int overflows for files of 2 GB or more.
@@ -71,7 +85,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             VesselFolderType folderType = default;
             OrillaFileType fileType = default;
             OrillaVesselServerConfigurationTenant tenant = default;
-            OrillaFileSystemHelpers.GetOrillaVesselFileAndFolderTypeByFilePath(fileInfo.FullName, _configuration, ref folderType, ref fileType, ref tenant);
+            OrillaFileSystemHelpers.GetOrillaVesselFileAndFolderTypeByFilePath(fileInfo.FullName, _configuration, out folderType, out fileType, out tenant);
 
             if (!_validFileTypes.Contains(fileType)) return; // we only care about messages
 
@@ -80,7 +94,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             // reduce the file name down to the database file name
             string storedFileName = ImapFolderHelper.GetFileNameForDatabase(fileInfo);
 
-            if (folderType == VesselFolderType.Inbox)
+            if (folderType == VesselFolderType.EnabledTenantInboxKnown)
             {
                 if (fileInfo.Directory != null
                     && _configuration.FindMailboxByInboxFolderName(fileInfo.Directory.Name, out var mailbox)
@@ -184,9 +198,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             VesselFolderType folderType = default;
             OrillaVesselServerConfigurationTenant tenant = default;
             OrillaFileType fileType = default;
-            OrillaFileSystemHelpers.GetOrillaVesselFileAndFolderTypeByFilePath(fileInfo.FullName, _configuration, ref folderType, ref fileType, ref tenant);
+            OrillaFileSystemHelpers.GetOrillaVesselFileAndFolderTypeByFilePath(fileInfo.FullName, _configuration, out folderType, out fileType, out tenant);
 
-            if (folderType != VesselFolderType.Inbox || fileInfo.Directory == null
+            if (folderType != VesselFolderType.EnabledTenantInboxKnown || fileInfo.Directory == null
                 || !_configuration.FindMailboxByInboxFolderName(fileInfo.Directory.Name, out var mailbox))
                 return false;
 

@@ -27,7 +27,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
         /// If one of the search keys (or combination) is not supported.
         /// Special cases: Body (content-based searching is not supported at this time).
         /// </exception>
-        public static AsyncTableQuery<MailMessage> WhereCriteria(this AsyncTableQuery<MailMessage> query, IMAP_Search_Key key, ImapUser user, MailFolder mailFolder = null)
+        public static AsyncRawTableQuery<MailMessage> WhereCriteria(this AsyncRawTableQuery<MailMessage> query, IMAP_Search_Key key, ImapUser user, MailFolder mailFolder = null)
         {
             if (key == null)
             {
@@ -176,7 +176,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             {
                 // NOT reuses the child's parameters unchanged, since it adds no placeholders of
                 // its own.
-                return "NOT (" + GetRawQuery(not.SearchKey, user, mailFolder, out parameters) + ")";
+                return "NOT IFNULL((" + GetRawQuery(not.SearchKey, user, mailFolder, out parameters) + "), 0)";
             }
             else if (key is IMAP_Search_Key_All)
             {

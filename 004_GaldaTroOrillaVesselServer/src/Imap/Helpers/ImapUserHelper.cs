@@ -70,7 +70,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             return TryLoadImapUser(username, out imapUser);
         }
 
-        private void ConfigurationUpdated(object sender, EventArgs e)
+        private void ConfigurationUpdated(object sender, System.EventArgs e)
         {
             // Increment before clearing, so a load that is still running sees the new generation
             // and does not cache its result.

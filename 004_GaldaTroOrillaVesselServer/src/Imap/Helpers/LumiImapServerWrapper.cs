@@ -120,7 +120,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             _imapServer.Logger.WriteLog += Log;
             _imapServer.Start();
 
-            _imapLogger.LogMessage($"Started listening for IMAP connections on port {_imapSettings.Port}", null, MessageLevel.Verbose, false, true);
+            _imapLogger.LogMessage($"Started listening for IMAP connections on port {_imapSettings.Port}", null, MessageLevel.Debug, false, true);
 
             return true;
         }
@@ -191,7 +191,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
             _subscribedSettings = null;
         }
 
-        private void ImapSettingsOnOnUpdated(object sender, EventArgs e)
+        private void ImapSettingsOnOnUpdated(object sender, System.EventArgs e)
         {
             OrillaVesselServerConfigurationTenantServerSettingsImapServer fromConfig =
                 _configuration?.Tenant?.ServerSettings?.VesselServer?.ImapServer;
@@ -277,9 +277,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
 
                 _imapServerActive = false;
 
-                _imapServer.Stop();
-                _imapServer.Dispose();
-                _imapSessionMessageCache.Clear();
+                _imapServer?.Stop();
+                _imapServer?.Dispose();
+                _imapSessionMessageCache?.Clear();
                 _imapSessionMessageCache = null;
                 _imapServer = null;
             }
@@ -377,7 +377,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
         {
         }
 
-        private void SessionDisconnected(object sender, EventArgs e)
+        private void SessionDisconnected(object sender, System.EventArgs e)
         {
             string sessionId = GetSessionId(sender);
             _imapSessionMessageCache.RemoveSessionCache(sessionId);
@@ -698,7 +698,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
 
                         if (e.Folder.ToLowerInvariant() == "drafts")
                         {
-                            VesselServerStatus.Instance.AddMessage(MessageLevel.Verbose, "ImapServer", $"[{user.Mailbox.PrimaryAccount}] saved message to drafts.", null);
+                            VesselServerStatus.Instance.AddMessage(MessageLevel.Debug, "ImapServer", $"[{user.Mailbox.PrimaryAccount}] saved message to drafts.", null);
                         }
                     }
                 };
@@ -1020,7 +1020,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.Helpers
                                             {
                                                 MailboxUid = user.MailboxUid,
                                                 MessageId = message.MessageID,
-                                                Timestamp = DateTime.UtcNow
+                                                Timestamp = DateTime.UtcNow,
+                                                Read = true
                                             }
                                         };
                                         VesselServerMessageOutQueue.Instance.EnqueueMessage(_configuration.Tenant, msgOut);

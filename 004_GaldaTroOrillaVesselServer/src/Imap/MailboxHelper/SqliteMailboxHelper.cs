@@ -160,7 +160,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
             string query;
             if (invertFlag)
             {
-                query = "SELECT COUNT(id) FROM MailMessage WHERE FolderId = ? AND Flags NOT LIKE ?";
+                query = "SELECT COUNT(id) FROM MailMessage WHERE FolderId = ? AND (Flags IS NULL OR Flags NOT LIKE ?)";
             }
             else
             {
@@ -910,8 +910,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
             catch (Exception ex)
             {
                 _serviceLogger.LogException(ex, "An exception occured during Initialization of the IMAP Server");
-                _imapLogger.LogMessage("An exception occured during Initialization of the IMAP Server", ex.StackTrace, MessageLevel.Full, true, false);
-                _imapLogger.LogMessage("An exception occured during Initialization of the IMAP Server", ex.Message, MessageLevel.Full, true, false);
+                _imapLogger.LogMessage("An exception occured during Initialization of the IMAP Server", ex.StackTrace, MessageLevel.Error, true, false);
+                _imapLogger.LogMessage("An exception occured during Initialization of the IMAP Server", ex.Message, MessageLevel.Error, true, false);
             }
         }
 
@@ -919,7 +919,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         public async Task<IEnumerable<int>> SearchForMessages(ImapUser user, IMAP_Search_Key searchKey)
         {
-            var q = _db.Table<MailMessage>().Where(m => m.MailboxUid == user.MailboxUid);
+            var q = new AsyncRawTableQuery<MailMessage>(_db, new RawWhereQuery("\"MailboxUid\" = ?", new object[] { user.MailboxUid }));
 
             var list = await ImapSearchHelper.WhereCriteria(q, searchKey, user).ToListAsync().ConfigureAwait(false);
 
@@ -928,7 +928,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         public async Task<IEnumerable<int>> SearchForMessages(ImapUser user, MailFolder mailFolder, IMAP_Search_Key searchKey)
         {
-            var q = _db.Table<MailMessage>().Where(m => m.FolderId == mailFolder.Id);
+            var q = new AsyncRawTableQuery<MailMessage>(_db, new RawWhereQuery("\"FolderId\" = ?", new object[] { mailFolder.Id }));
             var list = await ImapSearchHelper.WhereCriteria(q, searchKey, user, mailFolder).ToListAsync().ConfigureAwait(false);
 
             return list.Select(m => m.Id);
@@ -937,7 +937,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
         public async Task<IEnumerable<int>> SearchForMessages(ImapUser user, MailFolder[] mailFolders, IMAP_Search_Key searchKey)
         {
             var folderIds = mailFolders.Select(m => m.Id);
-            var q = _db.Table<MailMessage>().Where(m => folderIds.Contains(m.FolderId));
+            var q = new AsyncRawTableQuery<MailMessage>(_db, new RawWhereQuery("\"FolderId\" IN (" + string.Join(",", folderIds.Select(id => "?")) + ")", folderIds.Cast<object>().ToArray()));
             var list = await ImapSearchHelper.WhereCriteria(q, searchKey, user).ToListAsync().ConfigureAwait(false);
 
             return list.Select(m => m.Id);
@@ -951,7 +951,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
         /// UpdateMailboxesIfNeeded can throw through RefreshMailboxes when the configuration is
         /// null.
         /// </summary>
-        private async void ConfigurationOnUpdated(object sender, EventArgs e)
+        private async void ConfigurationOnUpdated(object sender, System.EventArgs e)
         {
             await UpdateMailboxesIfNeeded().ConfigureAwait(false);
         }
