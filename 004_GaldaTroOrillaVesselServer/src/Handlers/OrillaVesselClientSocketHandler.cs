@@ -216,15 +216,12 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         }
 
         /// <summary>
-        /// The ConnectedToShoreServer flag is cleared here as well. If OnCompleted fires after this
-        /// handler, it takes the failed-attempt branch and records an unsuccessful connection
-        /// message.
+        /// The ConnectedToShoreServer flag is left for OnCompleted, which fires after this handler
+        /// and clears it in its closed-session branch.
         /// </summary>
         private void OnOnHandleDisconnect(object sender, HandleSocketEventArgs e)
         {
             // THIS IS WHERE WE GET OUR DISCONNECTION MESSAGE FROM SHORE SERVER
-            VesselServerStatus.Instance.ConnectedToShoreServer = false;
-
             VesselServerStatus.Instance.PendingDisconnectRequest = false;
             ConnectionRequests.DisconnectRequested = false;
 
