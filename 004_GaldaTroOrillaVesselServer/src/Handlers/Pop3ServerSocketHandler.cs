@@ -478,7 +478,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                     sb.AppendLine($"{(i + 1)} {_mailboxFileSizes[i]}");
                 }
                 sb.Append(".");
-                SendLine(e, true, sb.ToString());
+                SendLine(e, true, sb.ToString().Replace(Environment.NewLine, "\r\n"));
             }
             else
             {
@@ -671,7 +671,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
             content.AppendLine(".");
             SendLine(e, true, "top of message follows");
-            var topBuffer = _asciiEncoding.GetBytes(content.ToString());
+            var topBuffer = _asciiEncoding.GetBytes(content.ToString().Replace(Environment.NewLine, "\r\n"));
             SetState(Pop3ServerSocketHandlerState.MessageContentStream);
             _mailContentStream = new MemoryStream(topBuffer);
             _bytesLeft = Convert.ToUInt64(topBuffer.Length);
@@ -726,7 +726,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 }
                 sb.Append(".");
 
-                SendLine(e, true, sb.ToString());
+                SendLine(e, true, sb.ToString().Replace(Environment.NewLine, "\r\n"));
             }
             else
             {
