@@ -68,7 +68,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Console
             {
                 var processName = "GaldaTro.Orilla.Vessel.Server.Console";
                 var otherProcesses =
-                    Process.GetProcessesByName(processName);
+                    ProcessHelpers.GetProcessesByName(processName);
 
                 foreach (var proc in otherProcesses)
                 {
@@ -109,7 +109,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Console
             {
                 var processName = "GaldaTro.Orilla.Vessel.Server.Service";
                 var otherProcesses =
-                    Process.GetProcessesByName(processName);
+                    ProcessHelpers.GetProcessesByName(processName);
 
                 foreach (var proc in otherProcesses)
                 {

@@ -47,7 +47,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Service
             var retVal = false;
             try
             {
-                var processes = Process.GetProcessesByName("GaldaTro.Orilla.Vessel.Server.Console");
+                var processes = ProcessHelpers.GetProcessesByName("GaldaTro.Orilla.Vessel.Server.Console");
                 foreach (var process in processes)
                     if (process.Id != Process.GetCurrentProcess().Id)
                     {

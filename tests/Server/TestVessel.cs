@@ -23,21 +23,31 @@ namespace GaldaTro.Orilla.Tests.Server
         public TestVessel(Action<OrillaVesselServerConfigurationTenant> configure = null)
         {
             DataRoot.Ensure();
-            this.Tenant = new OrillaVesselServerConfigurationTenant { TenantUid = Interlocked.Increment(ref _LastTenantUid), Enabled = true };
-            var vesselServer = this.Tenant.ServerSettings.VesselServer;
-            vesselServer.SmtpServer.Port = (uint)FreePort();
-            vesselServer.Pop3Server.Port = (uint)FreePort();
-            vesselServer.ImapServer.Port = (uint)FreePort();
-            vesselServer.WebServer.Port = (uint)FreePort();
-            vesselServer.WebServer.Enabled = false;
-            this.Tenant.Mailboxes.Add(new OrillaVesselServerConfigurationTenantMailbox { MailboxUid = 1, Name = "Alice", PrimaryAccount = Alice, Password = Password, Enabled = true, CrewMailbox = true, InternalByPassAllowed = true });
-            this.Tenant.Mailboxes.Add(new OrillaVesselServerConfigurationTenantMailbox { MailboxUid = 2, Name = "Bob", PrimaryAccount = Bob, Password = Password, Enabled = true, CrewMailbox = true, InternalByPassAllowed = true });
-            configure?.Invoke(this.Tenant);
+            this.Tenant = CreateTenant(configure);
             new OrillaVesselServerConfiguration { Tenant = this.Tenant }.Save();
 
             this.Kernel = new ServiceKernel();
             this.Manager = this.Kernel.Get<VesselServerProcessManager>();
             this.Manager.Startup();
+        }
+
+        /// <summary>
+        /// The tenant a test server gets: a new uid, alice and bob, SMTP/POP3/IMAP/web on free ports
+        /// (web disabled), then the caller's changes.
+        /// </summary>
+        public static OrillaVesselServerConfigurationTenant CreateTenant(Action<OrillaVesselServerConfigurationTenant> configure = null)
+        {
+            var tenant = new OrillaVesselServerConfigurationTenant { TenantUid = Interlocked.Increment(ref _LastTenantUid), Enabled = true };
+            var vesselServer = tenant.ServerSettings.VesselServer;
+            vesselServer.SmtpServer.Port = (uint)FreePort();
+            vesselServer.Pop3Server.Port = (uint)FreePort();
+            vesselServer.ImapServer.Port = (uint)FreePort();
+            vesselServer.WebServer.Port = (uint)FreePort();
+            vesselServer.WebServer.Enabled = false;
+            tenant.Mailboxes.Add(new OrillaVesselServerConfigurationTenantMailbox { MailboxUid = 1, Name = "Alice", PrimaryAccount = Alice, Password = Password, Enabled = true, CrewMailbox = true, InternalByPassAllowed = true });
+            tenant.Mailboxes.Add(new OrillaVesselServerConfigurationTenantMailbox { MailboxUid = 2, Name = "Bob", PrimaryAccount = Bob, Password = Password, Enabled = true, CrewMailbox = true, InternalByPassAllowed = true });
+            configure?.Invoke(tenant);
+            return tenant;
         }
 
         public const string Alice = "alice@ship.example";
