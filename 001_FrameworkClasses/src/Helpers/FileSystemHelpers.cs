@@ -157,9 +157,9 @@ namespace FrameworkClasses.Helpers
             }
         }
 
-        /// <summary>Tells whether a file is open elsewhere, i.e. cannot be opened exclusively.</summary>
+        /// <summary>Tells whether a file is open elsewhere for writing, i.e. cannot be opened for reading without sharing write access.</summary>
         /// <param name="filePath">The file.</param>
-        /// <returns>True when the file exists and opening it exclusively fails; false for a missing file.</returns>
+        /// <returns>True when the file exists and that open fails; false for a missing file.</returns>
         public static bool FileIsInUse(string filePath)
         {
             if (!File.Exists(filePath))
@@ -167,7 +167,7 @@ namespace FrameworkClasses.Helpers
 
             try
             {
-                using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     return false;
                 }
