@@ -10,7 +10,7 @@ namespace SatelliteTerminalStandIn
     public static class Program
     {
         /// <summary>
-        /// Usage: SatelliteTerminal.exe port [--error]. With --error every command is answered with ERROR.
+        /// Usage: SatelliteTerminal.exe port [--error]. With --error the data context commands are answered with ERROR.
         /// </summary>
         /// <param name="args">
         /// The command line arguments.

@@ -1,6 +1,7 @@
 // Stand-in for a satellite terminal (a device, not rebuilt): a TCP server on 127.0.0.1 that echoes each AT command
 // line and answers the commands 008's SatlinkAddvalueOrIntellianSatelliteTerminal sends (firmware, GPS, define,
-// query, activate and deactivate the data context) from its own state. AnswerError makes it answer ERROR to all.
+// query, activate and deactivate the data context) from its own state. AnswerError makes it answer ERROR to the
+// data context commands, as a terminal without service does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,7 +40,7 @@ namespace SatelliteTerminalStandIn
         public string AddressToAssign { get; set; } = "10.0.0.2";
 
         /// <summary>
-        /// Whether every command is answered with ERROR.
+        /// Whether the data context commands (AT+CGDCONT, AT+CGACT) are answered with ERROR.
         /// </summary>
         public bool AnswerError { get; set; }
 
@@ -47,6 +48,17 @@ namespace SatelliteTerminalStandIn
         /// The address of the active data context, or null when it is not active.
         /// </summary>
         public string IpAddress { get; private set; }
+
+        /// <summary>
+        /// Called with true when the data context is activated and with false when it is deactivated,
+        /// to switch what stands for the satellite link.
+        /// </summary>
+        public Action<bool> LinkSwitched { get; set; }
+
+        /// <summary>
+        /// The number of sessions accepted.
+        /// </summary>
+        public int Sessions { get; private set; }
 
         /// <summary>
         /// The port listened on.
@@ -92,11 +104,6 @@ namespace SatelliteTerminalStandIn
             var upper = command.ToUpperInvariant();
             lock (this._syncRoot)
             {
-                if (this.AnswerError)
-                {
-                    return Error;
-                }
-
                 if (upper == "AT")
                 {
                     return Ok;
@@ -110,6 +117,11 @@ namespace SatelliteTerminalStandIn
                 if (upper == "AT_IGPS?")
                 {
                     return "\r\n" + this.GpsInformation + "\r\n" + Ok;
+                }
+
+                if (this.AnswerError)
+                {
+                    return Error;
                 }
 
                 if (upper == "AT+CGDCONT?")
@@ -147,6 +159,7 @@ namespace SatelliteTerminalStandIn
                     }
 
                     this.IpAddress = fields[0].Trim() == "1" ? this.AddressToAssign : null;
+                    this.LinkSwitched?.Invoke(this.IpAddress != null);
                     return Ok;
                 }
 
@@ -164,6 +177,7 @@ namespace SatelliteTerminalStandIn
                     lock (this._clients)
                     {
                         this._clients.Add(client);
+                        this.Sessions++;
                     }
 
                     new Thread(() => this.Serve(client)) { IsBackground = true }.Start();

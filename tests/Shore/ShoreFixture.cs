@@ -22,7 +22,15 @@ namespace GaldaTro.Orilla.Tests.Shore
     /// </summary>
     public sealed class ShoreFixture : IDisposable
     {
-        public ShoreFixture()
+        public ShoreFixture() : this("127.0.0.1", null)
+        {
+        }
+
+        /// <summary>
+        /// The stand-in on another local address (present while it starts), and a change to the
+        /// tenant that both sides get.
+        /// </summary>
+        internal ShoreFixture(string address, Action<OrillaVesselServerConfigurationTenant> configure)
         {
             ShoreServer shore = null;
             OrillaVesselServerConfigurationTenant served = null;
@@ -33,17 +41,18 @@ namespace GaldaTro.Orilla.Tests.Shore
                 var alice = tenant.Mailboxes.First();
                 alice.SendMessageUpdates = true;
                 alice.Outfilter = new OrillaVesselServerConfigurationTenantMailboxOutfilter { cycle = "day", limit_messages = 1000 };
+                configure?.Invoke(tenant);
 
                 served = tenant.ToJson().FromJson<OrillaVesselServerConfigurationTenant>();
                 served.Mailboxes.Add(new OrillaVesselServerConfigurationTenantMailbox { MailboxUid = 3, Name = "Bosun", PrimaryAccount = "bosun@ship.example", Password = TestVessel.Password, Enabled = true });
-                var settings = new ShoreServerSettings();
+                var settings = new ShoreServerSettings { Address = address };
                 settings.Configuration.Tenants.Add(new OrillaShoreServerConfigurationTenant { TenantUid = tenant.TenantUid, ClientConfiguration = served });
                 shore = new ShoreServer(settings);
                 FileSystemHelpers.ForciblyDeleteDirectory(shore.GetTenantFolder(tenant.TenantUid));
                 shore.Start();
 
                 tenant.ServerSettings.Settings.BaseUrl = shore.BaseUrl;
-                tenant.ServerSettings.ShoreServer.Address = "127.0.0.1";
+                tenant.ServerSettings.ShoreServer.Address = address;
                 tenant.ServerSettings.ShoreServer.Port = (uint)shore.Port;
             });
             this.Shore = shore;

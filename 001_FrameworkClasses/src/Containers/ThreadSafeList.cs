@@ -664,8 +664,8 @@ namespace FrameworkClasses.Containers
 
             lock (this._padLock)
             {
-                // With keepExistingItems, all current items stay at the front, and matched and new
-                // items are appended after them.
+                // With keepExistingItems, all current items stay at the front (matched ones updated
+                // in place), and unmatched new items are appended after them.
                 var updatedNewItems = keepExistingItems ? new List<T>(this._internalList) : new List<T>(newItems.Count);
                 foreach (var item in newItems)
                 {
@@ -678,8 +678,9 @@ namespace FrameworkClasses.Containers
                         {
                             updateCallback(existingItem, item);
                             // The existing instance is kept, so references held elsewhere see the
-                            // new values.
-                            updatedNewItems.Add(existingItem);
+                            // new values; with keepExistingItems it is there already.
+                            if (!keepExistingItems)
+                                updatedNewItems.Add(existingItem);
                             matched = true;
                             break;
                         }

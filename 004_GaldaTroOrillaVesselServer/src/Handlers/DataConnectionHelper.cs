@@ -459,7 +459,11 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 {
                     try
                     {
-                        telnet.Connect(terminalProfile.Address, (int)terminalProfile.Port.Value);
+                        // The serial model is reached over its serial port, as on activation.
+                        if (SatelliteTerminalHelper.IsTerminalSerial(terminalProfile.DeviceModel))
+                            telnet.ConnectSerial(terminalProfile.SerialPort, terminalProfile.PortConfiguration);
+                        else
+                            telnet.Connect(terminalProfile.Address, (int)terminalProfile.Port.Value);
                         Thread.Sleep(2000);
 
                         bool success = false;
