@@ -14,6 +14,13 @@ namespace GaldaTro.Orilla.Common.Models.Configuration
         private OrillaVesselServerConfigurationTenantServerSettingsVesselServer _vesselServer;
 
         /// <summary>
+        /// Creates settings without an owner; the tray service's data contract serializer needs it.
+        /// </summary>
+        public OrillaVesselServerConfigurationTenantServerSettings() : this(null)
+        {
+        }
+
+        /// <summary>
         /// Creates the settings of a tenant with every section at its defaults.
         /// </summary>
         /// <param name="owner">The tenant these settings belong to (null when created on their own)</param>
