@@ -78,7 +78,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
         private readonly List<ServerMessage> _messages = new List<ServerMessage>();
 
-        public bool OlderMessagesDeleted { get; private set; }
+        public bool OlderMessagesDeleted { get; set; }
 
         public MessageLevel HighestNewTrayMessageLevel { get; private set; }
 
