@@ -99,7 +99,7 @@ namespace SatelliteTerminalStandIn
         /// <returns>
         /// The response, in the verbose form CR LF text CR LF.
         /// </returns>
-        public string Answer(string command)
+        private string Answer(string command)
         {
             var upper = command.ToUpperInvariant();
             lock (this._syncRoot)

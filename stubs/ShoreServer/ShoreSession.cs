@@ -137,7 +137,7 @@ namespace ShoreStandIn
                 MpxFrame frame;
                 do
                 {
-                    frame = MpxFrame.Read(_stream);
+                    frame = ReadFrame(_stream);
                     _incoming.Add(frame);
                 }
                 while (frame != null);
@@ -146,6 +146,39 @@ namespace ShoreStandIn
             {
                 _incoming.Add(null);
             }
+        }
+
+        /// <summary>
+        /// Reads one frame from a stream; returns null when the stream ends before a header.
+        /// </summary>
+        private static MpxFrame ReadFrame(Stream stream)
+        {
+            var header = new byte[MpxFrame.HeaderSize];
+            if (!ReadExactly(stream, header, header.Length))
+            {
+                return null;
+            }
+            var payload = new byte[MpxFrame.GetPayloadLength(header)];
+            if (!ReadExactly(stream, payload, payload.Length))
+            {
+                throw new EndOfStreamException();
+            }
+            return new MpxFrame((MpxFrameType)header[0], header[1], payload);
+        }
+
+        private static bool ReadExactly(Stream stream, byte[] buffer, int count)
+        {
+            var offset = 0;
+            while (offset < count)
+            {
+                var read = stream.Read(buffer, offset, count - offset);
+                if (read <= 0)
+                {
+                    return false;
+                }
+                offset += read;
+            }
+            return true;
         }
 
         /// <summary>
@@ -203,7 +236,7 @@ namespace ShoreStandIn
                     break;
                 case MpxFrameType.FileResume:
                     channel.OutgoingStream = new FileStream(channel.OutgoingFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    channel.OutgoingCrc32 = ReadCrc32(channel.OutgoingStream, frame.ReadInt64());
+                    channel.OutgoingCrc32 = Crc32.Compute(channel.OutgoingStream, frame.ReadInt64());
                     if (channel.OutgoingStream.Position == channel.OutgoingStreamSize)
                     {
                         Send(MpxFrame.CreateFileEnd(channel.Channel, channel.OutgoingCrc32));
@@ -296,7 +329,7 @@ namespace ShoreStandIn
             {
                 channel.IncomingStream.SetLength(0);
             }
-            channel.IncomingCrc32 = ReadCrc32(channel.IncomingStream, channel.IncomingStream.Length);
+            channel.IncomingCrc32 = Crc32.Compute(channel.IncomingStream, channel.IncomingStream.Length);
             channel.IncomingBytesLeft = size - channel.IncomingStream.Length;
             channel.IncomingState = MpxSocketHandlerChannelState.Transferring;
             Send(MpxFrame.CreateInt64(MpxFrameType.FileResume, channel.Channel, channel.IncomingStream.Length));
@@ -349,24 +382,6 @@ namespace ShoreStandIn
         {
             var folder = new DirectoryInfo(Path.Combine(_server.GetTenantFolder(_tenant.TenantUid), "out_queue", channel.ChannelName));
             return folder.Exists ? folder.GetFiles().OrderBy(f => f.Name, StringComparer.Ordinal).ToList() : new List<FileInfo>();
-        }
-
-        /// <summary>
-        /// The CRC-32 of the first <paramref name="count"/> bytes of a stream, which is left at that
-        /// position.
-        /// </summary>
-        private static uint ReadCrc32(Stream stream, long count)
-        {
-            var crc = 0u;
-            var buffer = new byte[ChunkSize];
-            stream.Position = 0;
-            int read;
-            while (count > 0 && (read = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, count))) > 0)
-            {
-                crc = Crc32.Append(crc, buffer, 0, read);
-                count -= read;
-            }
-            return crc;
         }
 
         private void Send(MpxFrame frame)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using FrameworkClasses.Helpers;
 using GaldaTro.Orilla.Common.Helpers;
 
 namespace GaldaTro.Orilla.Tests.Common
@@ -16,9 +17,9 @@ namespace GaldaTro.Orilla.Tests.Common
         {
             lock (_SyncRoot)
             {
-                if (Environment.GetEnvironmentVariable(OrillaFileSystemHelpers.VesselRootEnvironmentVariable) == null)
+                if (Environment.GetEnvironmentVariable(EnvironmentHelper.VesselRootEnvironmentVariable) == null)
                 {
-                    Environment.SetEnvironmentVariable(OrillaFileSystemHelpers.VesselRootEnvironmentVariable, Path.Combine(Path.GetTempPath(), "orilla-tests-" + Guid.NewGuid().ToString("N")));
+                    Environment.SetEnvironmentVariable(EnvironmentHelper.VesselRootEnvironmentVariable, Path.Combine(Path.GetTempPath(), "orilla-tests-" + Guid.NewGuid().ToString("N")));
                 }
 
                 var root = OrillaFileSystemHelpers.GetOrillaVesselRootFolder();

@@ -1,14 +1,13 @@
-using System;
 using System.IO;
 
 namespace FrameworkClasses.Helpers
 {
     /// <summary>
     /// Names and file paths of the vessel server's certificates. They lie below the vessel data
-    /// root: the folder named by the ORILLA_VESSEL_ROOT environment variable when it is set, else
-    /// the application folder. The certificate authority (downloaded from the mail API) lies in
-    /// that root; each server certificate lies in its tenant folder (tenant_#&lt;uid&gt;), where a
-    /// new authority certificate sweeps the old .pfx files away so they are issued again.
+    /// root (<see cref="EnvironmentHelper.GetVesselRootDirectory"/>). The certificate authority
+    /// (downloaded from the mail API) lies in that root; each server certificate lies in its tenant
+    /// folder (tenant_#&lt;uid&gt;), where a new authority certificate sweeps the old .pfx files away
+    /// so they are issued again.
     /// </summary>
     public static class CertificateHelper
     {
@@ -21,7 +20,7 @@ namespace FrameworkClasses.Helpers
         /// <summary>The path of the certificate authority's .pfx file.</summary>
         public static string VesselServerCertificateAuthorityCertificatePath
         {
-            get { return Path.Combine(GetRootFolder(), "VesselServerCertificateAuthority.pfx"); }
+            get { return Path.Combine(EnvironmentHelper.GetVesselRootDirectory(), "VesselServerCertificateAuthority.pfx"); }
         }
 
         /// <summary>Gets the path of a tenant's POP3 server certificate (.pfx).</summary>
@@ -42,13 +41,7 @@ namespace FrameworkClasses.Helpers
 
         private static string GetServerCertificatePath(long tenantUid, string serverName)
         {
-            return Path.Combine(GetRootFolder(), $"tenant_#{tenantUid}", serverName + ".pfx");
-        }
-
-        private static string GetRootFolder()
-        {
-            string root = Environment.GetEnvironmentVariable("ORILLA_VESSEL_ROOT");
-            return string.IsNullOrWhiteSpace(root) ? EnvironmentHelper.GetApplicationRootDirectory() : root;
+            return Path.Combine(EnvironmentHelper.GetVesselRootDirectory(), $"tenant_#{tenantUid}", serverName + ".pfx");
         }
     }
 }

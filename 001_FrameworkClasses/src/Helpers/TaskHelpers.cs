@@ -118,7 +118,7 @@ namespace FrameworkClasses.Helpers
                         _Tasks.Remove(oldKey);
                 }
 
-                taskInfo = new TaskInfo(scope, key);
+                taskInfo = new TaskInfo();
                 _Tasks.Add(tableKey, taskInfo);
             }
 

@@ -9,18 +9,10 @@ namespace FrameworkClasses.Helpers
     public class TaskInfo
     {
         /// <summary>Create a new, unlocked and already expired entry.</summary>
-        internal TaskInfo(string scope, string key)
+        internal TaskInfo()
         {
-            this.Scope = scope;
-            this.Key = key;
             this.Expires = DateTime.MinValue;
         }
-
-        /// <summary>The scope of the entry, e.g. "fileLocks".</summary>
-        public string Scope { get; private set; }
-
-        /// <summary>The key of the entry inside its scope, e.g. a file path.</summary>
-        public string Key { get; private set; }
 
         /// <summary>Whether somebody holds the lock.</summary>
         public bool Locked { get; internal set; }

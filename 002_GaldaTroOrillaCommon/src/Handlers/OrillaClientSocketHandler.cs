@@ -466,7 +466,7 @@ namespace GaldaTro.Orilla.Common.Handlers
                 throw new InvalidDataException($"Unexpected resume of channel {channelData.Channel} at {position}.");
             }
             channelData.OutgoingStream = new FileStream(channelData.OutgoingFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            channelData.OutgoingCrc32 = ComputeCrc32(channelData.OutgoingStream, position);
+            channelData.OutgoingCrc32 = Crc32.Compute(channelData.OutgoingStream, position);
             this.OnFileTransferStarted(channelData, false, position, channelData.OutgoingStreamSize);
             if (position == channelData.OutgoingStreamSize)
             {
@@ -541,7 +541,7 @@ namespace GaldaTro.Orilla.Common.Handlers
                 channelData.IncomingStream.SetLength(0);
             }
             var position = channelData.IncomingStream.Length;
-            channelData.IncomingCrc32 = ComputeCrc32(channelData.IncomingStream, position);
+            channelData.IncomingCrc32 = Crc32.Compute(channelData.IncomingStream, position);
             channelData.IncomingStreamSize = size;
             channelData.IncomingBytesLeft = size - position;
             channelData.IncomingState = MpxSocketHandlerChannelState.Transferring;
@@ -607,28 +607,6 @@ namespace GaldaTro.Orilla.Common.Handlers
         private void Send(MpxFrame frame)
         {
             this._eventArgs.TxBuffer.Add(frame.ToArray());
-        }
-
-        /// <summary>
-        /// The CRC-32 of the first <paramref name="count"/> bytes of a stream, which is left at that
-        /// position.
-        /// </summary>
-        private static uint ComputeCrc32(Stream stream, long count)
-        {
-            var crc = 0u;
-            var buffer = new byte[ChunkSize];
-            stream.Position = 0;
-            while (count > 0)
-            {
-                var read = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, count));
-                if (read <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-                crc = Crc32.Append(crc, buffer, 0, read);
-                count -= read;
-            }
-            return crc;
         }
 
         private static bool TryTakeFrame(DynamicBuffer buffer, out MpxFrame frame)

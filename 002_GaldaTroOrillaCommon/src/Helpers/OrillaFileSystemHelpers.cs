@@ -23,12 +23,6 @@ namespace GaldaTro.Orilla.Common.Helpers
     /// </summary>
     public static class OrillaFileSystemHelpers
     {
-        /// <summary>
-        /// Environment variable that, when set, replaces the default data root (used by tests and
-        /// by runs that keep their data in a folder of their own).
-        /// </summary>
-        public const string VesselRootEnvironmentVariable = "ORILLA_VESSEL_ROOT";
-
         private const string TenantFolderPrefix = "tenant_#";
         private const string InboxFolderPrefix = "inbox_#";
         private const string InQueueFolderName = "in_queue";
@@ -50,14 +44,7 @@ namespace GaldaTro.Orilla.Common.Helpers
         /// </summary>
         public static string GetOrillaVesselRootFolder()
         {
-            var root = Environment.GetEnvironmentVariable(VesselRootEnvironmentVariable);
-
-            if (!string.IsNullOrWhiteSpace(root))
-            {
-                return Path.GetFullPath(root);
-            }
-
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GaldaTro", "OrillaVesselServer");
+            return EnvironmentHelper.GetVesselRootDirectory();
         }
 
         /// <summary>

@@ -12,8 +12,6 @@ namespace GaldaTro.Orilla.Vessel.Server.Configuration
     /// <summary>
     /// The number of shore client handlers the pool holds.
     /// </summary>
-    public int MaxConnections { get => _maxConnections; set => _maxConnections = value; }
-
-    private int _maxConnections = 1;
+    public int MaxConnections => 1;
   }
 }

@@ -17,6 +17,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         private IServiceLogger _logger;
         private PHPInfo _phpInfo;
 
+        /// <summary>
+        /// The name of the handler, shown in the log.
+        /// </summary>
         public string Name => "php-cgi";
 
         /// <summary>
@@ -74,7 +77,6 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             environment["REMOTE_PORT"] = request.RemoteEndPoint.Port.ToString();
             environment["CONTENT_TYPE"] = request.ContentType ?? "";
             environment["CONTENT_LENGTH"] = body.Length.ToString();
-            environment["HTTP_REFERER"] = Referrer ?? "";
             // php-cgi refuses to run a script unless a web server says it redirected the request.
             environment["REDIRECT_STATUS"] = "200";
             environment["IMAP_PORT"] = this._phpInfo.imapPort.ToString();

@@ -259,7 +259,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 return;
             }
 
-            _cramMd5Response = Encoding.UTF8.GetBytes(value);
+            _cramMd5Response = Convert.FromBase64String(line.Trim());
             var separator = value.LastIndexOf(' ');
             _userName = separator > 0 ? value.Substring(0, separator) : value;
             DelayOrAuthenticate(e);
@@ -291,8 +291,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         }
 
         /// <summary>
-        /// As on the POP3 server, a login without recent activity of the same user is checked only
-        /// after a delay of 5 seconds; the state stays on the mechanism until then.
+        /// As on the POP3 server, a login while an earlier attempt of the same user is still current
+        /// (within 5 seconds) is checked only after a delay of 5 seconds; the state stays on the
+        /// mechanism until then.
         /// </summary>
         private void DelayOrAuthenticate(HandleSocketBEventArgs e)
         {
@@ -482,8 +483,6 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
                 var manifest = new MessageFileManifest
                 {
-                    Inbound = false,
-                    IsBackup = false,
                     MailboxAddress = _userMailbox.PrimaryAccount,
                     SenderAddress = from?.Address ?? _envelopeSender,
                     SenderName = from?.Name ?? string.Empty,

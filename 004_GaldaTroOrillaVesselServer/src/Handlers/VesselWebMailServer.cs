@@ -34,6 +34,9 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         private bool _enabled;
         private uint _port;
 
+        /// <summary>
+        /// Created by Ninject; nothing listens before <see cref="Start"/>.
+        /// </summary>
         [Inject]
         public VesselWebMailServer(AutoLoadedOrillaVesselServerConfiguration configuration, IServiceLogger logger)
         {

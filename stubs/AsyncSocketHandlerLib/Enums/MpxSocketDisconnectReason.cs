@@ -10,13 +10,7 @@ namespace AsyncSocketHandlerLib.Enums
         /// <summary>The server side asked for the end, for example after a disconnect request.</summary>
         ServerRequest = 0,
 
-        /// <summary>The client side asked for the end.</summary>
-        ClientRequest,
-
         /// <summary>The session was idle.</summary>
-        Idle,
-
-        /// <summary>The other side broke the protocol.</summary>
-        ProtocolError
+        Idle
     }
 }

@@ -355,32 +355,6 @@ namespace AsyncSocketHandlerLib.Handlers
         }
 
         /// <summary>
-        /// Runs the client side of a TLS handshake on the connection; afterwards all I/O is encrypted.
-        /// </summary>
-        /// <param name="targetHost">The name the server certificate must carry.</param>
-        /// <param name="sslProtocols">The allowed protocols; None lets the system choose.</param>
-        /// <param name="checkCertificateRevocation">Whether revocation is checked.</param>
-        /// <param name="remoteCertificateValidationCallback">Validates the server certificate, or null for the system's validation.</param>
-        /// <param name="clientCertificates">The client certificates, or null.</param>
-        /// <returns>The task of the handshake.</returns>
-        protected async Task StartSslAsClient(string targetHost, SslProtocols sslProtocols, bool checkCertificateRevocation, RemoteCertificateValidationCallback remoteCertificateValidationCallback, X509CertificateCollection clientCertificates = null)
-        {
-            var sslStream = this.CreateSslStream(remoteCertificateValidationCallback, null, EncryptionPolicy.RequireEncryption);
-            this.Logger.LogSocketFlowMessage(this, $"Starting TLS as client ({targetHost})");
-            try
-            {
-                await sslStream.AuthenticateAsClientAsync(targetHost, clientCertificates ?? new X509CertificateCollection(), sslProtocols, checkCertificateRevocation).ConfigureAwait(false);
-            }
-            catch
-            {
-                sslStream.Dispose();
-                throw;
-            }
-
-            this.UseSslStream(sslStream);
-        }
-
-        /// <summary>
         /// Returns the server certificate stored at <paramref name="certificatePath"/>, creating (and
         /// storing) a new one when there is none or it no longer fits: expired, not signed by the
         /// current certificate authority, or missing one of the names. The certificate is signed by

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+
 namespace GaldaTro.Orilla.Common.Models.Protocols
 {
     /// <summary>
@@ -36,6 +39,28 @@ namespace GaldaTro.Orilla.Common.Models.Protocols
                 c = _Table[(c ^ buffer[i]) & 0xFF] ^ (c >> 8);
             }
             return c ^ 0xFFFFFFFF;
+        }
+
+        /// <summary>
+        /// Returns the CRC-32 of the first <paramref name="count"/> bytes of a stream, which is left
+        /// at that position.
+        /// </summary>
+        public static uint Compute(Stream stream, long count)
+        {
+            var crc = 0u;
+            var buffer = new byte[32 * 1024];
+            stream.Position = 0;
+            while (count > 0)
+            {
+                var read = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, count));
+                if (read <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                crc = Append(crc, buffer, 0, read);
+                count -= read;
+            }
+            return crc;
         }
     }
 }

@@ -86,39 +86,6 @@ namespace GaldaTro.Orilla.Common.Models.Protocols
         }
 
         /// <summary>
-        /// Reads one frame from a stream; returns null when the stream ends before a header.
-        /// </summary>
-        public static MpxFrame Read(Stream stream)
-        {
-            var header = new byte[HeaderSize];
-            if (!ReadExactly(stream, header, header.Length))
-            {
-                return null;
-            }
-            var payload = new byte[GetPayloadLength(header)];
-            if (!ReadExactly(stream, payload, payload.Length))
-            {
-                throw new EndOfStreamException();
-            }
-            return new MpxFrame((MpxFrameType)header[0], header[1], payload);
-        }
-
-        private static bool ReadExactly(Stream stream, byte[] buffer, int count)
-        {
-            var offset = 0;
-            while (offset < count)
-            {
-                var read = stream.Read(buffer, offset, count - offset);
-                if (read <= 0)
-                {
-                    return false;
-                }
-                offset += read;
-            }
-            return true;
-        }
-
-        /// <summary>
         /// A frame whose payload is one byte.
         /// </summary>
         public static MpxFrame CreateByte(MpxFrameType type, int channel, byte value)
@@ -171,7 +138,7 @@ namespace GaldaTro.Orilla.Common.Models.Protocols
         }
 
         /// <summary>
-        /// The first payload byte.
+        /// The payload byte at <paramref name="index"/> (the first by default).
         /// </summary>
         public byte ReadByte(int index = 0)
         {
@@ -195,11 +162,12 @@ namespace GaldaTro.Orilla.Common.Models.Protocols
         }
 
         /// <summary>
-        /// The file name of a <see cref="MpxFrameType.FileStart"/> frame, reduced to a bare name.
+        /// The file name of a <see cref="MpxFrameType.FileStart"/> frame, reduced to a bare, safe
+        /// name; empty when nothing usable is left.
         /// </summary>
         public string ReadFileName()
         {
-            return Path.GetFileName(Encoding.UTF8.GetString(Payload, 8, Payload.Length - 8));
+            return FileSystemHelpers.SanitizeUntrustedFileName(Encoding.UTF8.GetString(Payload, 8, Payload.Length - 8), string.Empty);
         }
 
         /// <summary>
