@@ -19,7 +19,7 @@ namespace GaldaTro.Orilla.Tests.Common
             {
                 if (Environment.GetEnvironmentVariable(EnvironmentHelper.VesselRootEnvironmentVariable) == null)
                 {
-                    Environment.SetEnvironmentVariable(EnvironmentHelper.VesselRootEnvironmentVariable, Path.Combine(Path.GetTempPath(), "orilla-tests-" + Guid.NewGuid().ToString("N")));
+                    Environment.SetEnvironmentVariable(EnvironmentHelper.VesselRootEnvironmentVariable, Path.Combine(Path.GetTempPath(), "Orilla-Tests-" + Guid.NewGuid().ToString("N")));
                 }
 
                 var root = OrillaFileSystemHelpers.GetOrillaVesselRootFolder();

@@ -6,6 +6,7 @@ using AsyncSocketHandlerLib.Listener;
 using GaldaTro.Orilla.Common.Helpers;
 using GaldaTro.Orilla.Common.Models.Configuration;
 using GaldaTro.Orilla.Common.Models.FileManifests;
+using GaldaTro.Orilla.Tests.Common;
 using GaldaTro.Orilla.Vessel.Server.Console.IoC;
 using Ninject;
 
@@ -23,11 +24,7 @@ namespace GaldaTro.Orilla.Tests.Smtp
 
         public SmtpServerFixture()
         {
-            // read once per process by OrillaFileSystemHelpers: the first fixture sets it
-            if (Environment.GetEnvironmentVariable("ORILLA_VESSEL_ROOT") == null)
-            {
-                Environment.SetEnvironmentVariable("ORILLA_VESSEL_ROOT", Path.Combine(Path.GetTempPath(), "orilla-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            DataRoot.Ensure();
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

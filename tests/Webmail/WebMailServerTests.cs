@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using GaldaTro.Orilla.Common.Models.Configuration;
+using GaldaTro.Orilla.Tests.Common;
 using GaldaTro.Orilla.Vessel.Server.Console.IoC;
 using GaldaTro.Orilla.Vessel.Server.Handlers;
 using Ninject;
@@ -20,11 +21,7 @@ namespace GaldaTro.Orilla.Tests.Webmail
         [Fact]
         public void ServesFilesAndPhpPagesUntilDisabled()
         {
-            // read once per process by OrillaFileSystemHelpers: the first test to run sets it
-            if (Environment.GetEnvironmentVariable("ORILLA_VESSEL_ROOT") == null)
-            {
-                Environment.SetEnvironmentVariable("ORILLA_VESSEL_ROOT", Path.Combine(Path.GetTempPath(), "orilla-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            DataRoot.Ensure();
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -1068,9 +1068,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             try
             {
                 // Strips "manifest.json" and the preceding dot, e.g.
-                // "ab.content.msg.manifest.json" becomes "ab.content.msg". The result is
-                // lower-cased.
-                string originalFilePath = manifestFilePath.ToLowerInvariant().Substring(0, manifestFilePath.Length - @"manifest.json".Length - 1);
+                // "ab.content.msg.manifest.json" becomes "ab.content.msg".
+                string originalFilePath = manifestFilePath.Substring(0, manifestFilePath.Length - @"manifest.json".Length - 1);
                 string json;
                 if (!FileSystemHelpers.TryReadAllTextShared(manifestFilePath, out json))
                 {
@@ -1270,7 +1269,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 			}
 			try
 			{
-				string originalFilePath = manifestFilePath.ToLowerInvariant().Substring(0, manifestFilePath.Length - @"manifest.json".Length - 1);
+				string originalFilePath = manifestFilePath.Substring(0, manifestFilePath.Length - @"manifest.json".Length - 1);
 
 				VesselFolderType vesselFolderType;
 				OrillaFileType orillaFileType;
