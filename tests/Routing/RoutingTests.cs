@@ -87,6 +87,17 @@ namespace GaldaTro.Orilla.Tests.Routing
         }
 
         [Fact]
+        public void MailToTwoBypassMailboxesAndAnOutsideAddressReachesEach()
+        {
+            this.Send(TestVessel.Alice, $"{TestVessel.Bob},{RoutingVessel.Carol},purser@shore.example", "Port call", "Pilot at 0600", MailPriority.Normal);
+
+            Assert.NotNull(this.WaitForManifest(this.Inbox(2), "Port call"));
+            Assert.NotNull(this.WaitForManifest(this.Inbox(3), "Port call"));
+            Assert.True(TestVessel.WaitFor(() => FindManifests(this.OutQueueFolder(), "Port call").Any(found => !found.Value.IsBackup), 5));
+            Assert.Equal(new[] { "purser@shore.example" }, FindManifests(this.OutQueueFolder(), "Port call").Single(found => !found.Value.IsBackup).Value.Recipients);
+        }
+
+        [Fact]
         public void InternalOnlySenderWritingToNoMailboxGetsABounceInItsInbox()
         {
             // an external domain is refused at RCPT already; an address of the ship's own domain
@@ -126,11 +137,11 @@ namespace GaldaTro.Orilla.Tests.Routing
             return OrillaFileSystemHelpers.GetOrillaVesselTenantOutQueueFolder(this._vessel.TenantUid);
         }
 
-        private void Send(string sender, string recipient, string subject, string body, MailPriority priority)
+        private void Send(string sender, string recipients, string subject, string body, MailPriority priority)
         {
             using (var client = new SmtpClient("127.0.0.1", (int)this._vessel.Tenant.ServerSettings.VesselServer.SmtpServer.Port) { Credentials = new NetworkCredential(sender, TestVessel.Password) })
             {
-                client.Send(new MailMessage(sender, recipient, subject, body) { Priority = priority });
+                client.Send(new MailMessage(sender, recipients, subject, body) { Priority = priority });
             }
         }
 

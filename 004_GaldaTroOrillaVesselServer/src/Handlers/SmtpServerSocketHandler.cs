@@ -438,7 +438,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         }
 
         /// <summary>
-        /// Writes the received message into the tenant in-queue: first the content file, with a
+        /// Writes the received message into the tenant in-queue, once for each recipient whose
+        /// mailbox allows internal bypass and once for all others: first the content file, with a
         /// generated Message-ID header when the client sent none, then, last, its manifest.
         /// </summary>
         private void CommitMessage(HandleSocketBEventArgs e)
@@ -457,48 +458,58 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                     messageId = MessageIdGenerator.GenerateMessageId(_userTenant);
                 }
 
-                var contentFile = Path.Combine(OrillaFileSystemHelpers.GetOrillaVesselTenantInQueueFolder(_userTenant.TenantUid), $"{OrillaEmailHelpers.CreateNewMessageInstanceId()}.content.msg");
-                var manifestFile = $"{contentFile}.manifest.json";
-
-                FileSystemHelpers.ForciblyPrepareTargetFilePath(contentFile);
-                using (var target = new FileStream(contentFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                {
-                    if (addMessageId)
-                    {
-                        var header = _asciiEncoding.GetBytes($"Message-ID: {messageId}\r\n");
-                        target.Write(header, 0, header.Length);
-                    }
-
-                    using (var source = File.OpenRead(_messageTemporaryFile))
-                    {
-                        source.CopyTo(target);
-                    }
-                }
-
-                FileSystemHelpers.ForciblyDeleteFile(_messageTemporaryFile, true);
-                _messageTemporaryFile = null;
-
                 var fromIndex = headers.IndexOf(HeaderId.From);
                 var from = fromIndex >= 0 && InternetAddressList.TryParse(ParserOptions.Default, headers[fromIndex].RawValue, out var fromList) ? fromList.Mailboxes.FirstOrDefault() : null;
 
-                var manifest = new MessageFileManifest
+                // routing decides from the first recipient alone: each recipient whose mailbox
+                // allows internal bypass gets a message of its own, all others share one
+                var bypassRecipients = _recipients.Where(q => _userTenant.TryFindMailbox(q, out var mailbox) && mailbox.InternalByPassAllowed).ToList();
+                var recipientGroups = bypassRecipients.Select(q => new[] { q }).ToList();
+                if (_recipients.Count > bypassRecipients.Count)
                 {
-                    MailboxAddress = _userMailbox.PrimaryAccount,
-                    SenderAddress = from?.Address ?? _envelopeSender,
-                    SenderName = from?.Name ?? string.Empty,
-                    Subject = headers[HeaderId.Subject] ?? string.Empty,
-                    Recipients = _recipients.ToArray(),
-                    MessageId = messageId
-                };
-                if (!SerializationHelpers.ToJsonFile(manifest, manifestFile, true))
-                {
-                    FileSystemHelpers.ForciblyDeleteFile(contentFile, true);
-                    throw new IOException($"Could not write the manifest {manifestFile}");
+                    recipientGroups.Add(_recipients.Where(q => !bypassRecipients.Contains(q)).ToArray());
                 }
 
+                var contentFile = string.Empty;
+                foreach (var recipients in recipientGroups)
+                {
+                    contentFile = Path.Combine(OrillaFileSystemHelpers.GetOrillaVesselTenantInQueueFolder(_userTenant.TenantUid), $"{OrillaEmailHelpers.CreateNewMessageInstanceId()}.content.msg");
+                    var manifestFile = $"{contentFile}.manifest.json";
 
-                SecurityLogger.LogMessageActivity("User has sent message using SMTP", manifest, manifestFile);
-                VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "SmtpServer", $"Message {messageId} was received by the SMTP server.", _userMailbox.CrewMailbox && !Debugger.IsAttached ? "No additional details are available, because this message was sent from a crew mailbox." : manifest.ToAdditionalDetailsString());
+                    FileSystemHelpers.ForciblyPrepareTargetFilePath(contentFile);
+                    using (var target = new FileStream(contentFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    {
+                        if (addMessageId)
+                        {
+                            var header = _asciiEncoding.GetBytes($"Message-ID: {messageId}\r\n");
+                            target.Write(header, 0, header.Length);
+                        }
+
+                        using (var source = File.OpenRead(_messageTemporaryFile))
+                        {
+                            source.CopyTo(target);
+                        }
+                    }
+
+                    var manifest = new MessageFileManifest
+                    {
+                        MailboxAddress = _userMailbox.PrimaryAccount,
+                        SenderAddress = from?.Address ?? _envelopeSender,
+                        SenderName = from?.Name ?? string.Empty,
+                        Subject = headers[HeaderId.Subject] ?? string.Empty,
+                        Recipients = recipients,
+                        MessageId = messageId
+                    };
+                    if (!SerializationHelpers.ToJsonFile(manifest, manifestFile, true))
+                    {
+                        FileSystemHelpers.ForciblyDeleteFile(contentFile, true);
+                        throw new IOException($"Could not write the manifest {manifestFile}");
+                    }
+
+
+                    SecurityLogger.LogMessageActivity("User has sent message using SMTP", manifest, manifestFile);
+                    VesselServerStatus.Instance.AddMessage(MessageLevel.Information, "SmtpServer", $"Message {messageId} was received by the SMTP server.", _userMailbox.CrewMailbox && !Debugger.IsAttached ? "No additional details are available, because this message was sent from a crew mailbox." : manifest.ToAdditionalDetailsString());
+                }
 
                 ResetEnvelope();
                 SendLine(e, 250, $"2.0.0 OK queued as {Path.GetFileName(contentFile)}");
