@@ -35,6 +35,12 @@ namespace GaldaTro.Orilla.Tests.Hosts
 
         private readonly uint[] _ports;
 
+        /// <summary>What the programs wrote so far, read under the lock their output threads append under.</summary>
+        private string Output
+        {
+            get { lock (this._output) return this._output.ToString(); }
+        }
+
         // The programs stop each other by name machine-wide, so test runs of other developers take turns here.
         private readonly MultiEntranceMutex _turn = new MultiEntranceMutex(Guid.Parse("5a0f3c2e-8d1b-4e67-9c45-2b7e9f1d6a83"));
 
@@ -56,16 +62,16 @@ namespace GaldaTro.Orilla.Tests.Hosts
             var log = Path.ChangeExtension(ConsoleProgram, ".log");
             var logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
             var first = this.StartConsole();
-            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "first console: " + this._output);
+            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "first console: " + this.Output);
             Assert.Contains($"IMAP connections on port {this._ports[2]}", ReadLog(log, logStart));
 
             var second = this.StartConsole();
-            Assert.True(first.WaitForExit(60000), "the second console did not stop the first: " + this._output);
-            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "second console: " + this._output);
+            Assert.True(first.WaitForExit(60000), "the second console did not stop the first: " + this.Output);
+            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "second console: " + this.Output);
 
             second.StandardInput.Write('q');
             second.StandardInput.Flush();
-            Assert.True(second.WaitForExit(30000), "Q did not stop the console: " + this._output);
+            Assert.True(second.WaitForExit(30000), "Q did not stop the console: " + this.Output);
             Assert.True(this.PortsListen(false));
             Assert.Contains($"Stopped listening on port {this._ports[3]}", ReadLog(log, logStart));
         }
@@ -77,12 +83,12 @@ namespace GaldaTro.Orilla.Tests.Hosts
             var log = Path.ChangeExtension(ServiceProgram, ".log");
             var logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
             var service = this.Start("mono-service", $"--no-daemon \"-d:{Path.GetDirectoryName(ServiceProgram)}\" \"-l:{Path.Combine(this._root, "service.lock")}\" \"{ServiceProgram}\"");
-            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "service: " + this._output);
+            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "service: " + this.Output);
             Assert.Contains($"IMAP connections on port {this._ports[2]}", ReadLog(log, logStart));
 
             this.StartConsole();
-            Assert.True(service.WaitForExit(60000), "the console did not stop the service: " + this._output);
-            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "console: " + this._output);
+            Assert.True(service.WaitForExit(60000), "the console did not stop the service: " + this.Output);
+            Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "console: " + this.Output);
         }
 
         /// <summary>The console under mono on a pseudo-terminal of its own (script); its standard input is the keyboard.</summary>
