@@ -27,7 +27,7 @@ namespace GaldaTro.Orilla.Tests.Hosts
         // Copied beside the console by the tests project's reference to 006.
         private static readonly string ServiceProgram = Path.Combine(Path.GetDirectoryName(ConsoleProgram), "GaldaTro.Orilla.Vessel.Server.Service.exe");
 
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "orilla-hosts-" + Guid.NewGuid().ToString("N"));
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "Orilla-Hosts-" + Guid.NewGuid().ToString("N"));
 
         private readonly List<Process> _processes = new List<Process>();
 
