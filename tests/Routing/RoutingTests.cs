@@ -109,7 +109,7 @@ namespace GaldaTro.Orilla.Tests.Routing
             Assert.True(bounce.Inbound && bounce.IsUndeliverableMsg);
             Assert.Equal(new[] { RoutingVessel.Carol }, bounce.Recipients);
             Assert.Empty(FindManifests(this.OutQueueFolder(), "Shopping list"));
-            Assert.Empty(FindManifests(OrillaFileSystemHelpers.GetOrillaVesselTenantInQueueFolder(this._vessel.TenantUid), "Shopping list"));
+            Assert.True(TestVessel.WaitFor(() => FindManifests(OrillaFileSystemHelpers.GetOrillaVesselTenantInQueueFolder(this._vessel.TenantUid), "Shopping list").Length == 0, 5));
         }
 
         [Fact]

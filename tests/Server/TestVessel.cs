@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -101,6 +103,18 @@ namespace GaldaTro.Orilla.Tests.Server
         {
             this.Manager.Shutdown();
             this.Kernel.Dispose();
+
+            // Mono's net.pipe listener leaves a worker waiting for a client after the tray service host closes; unloading the tests' AppDomain with it there may crash the test host, so one connection ends that wait.
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(".", @"OrillaVesselServer\TrayAgentService"))
+                {
+                    pipe.Connect(500);
+                }
+            }
+            catch (Exception e) when (e is TimeoutException || e is IOException)
+            {
+            }
         }
     }
 }
