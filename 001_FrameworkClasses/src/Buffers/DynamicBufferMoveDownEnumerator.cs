@@ -147,11 +147,11 @@ namespace FrameworkClasses.Buffers {
 			// that run's first byte.
 			length = Math.Min(lenEndOfSource, lenEndOfTarget);
 
-			idxTarget = idxTarget - (length - 1);
+			idxTarget = targetBufferIndex * _buffer.InternalFragmentBufferSize + targetBufferOffset - (length - 1);
 			targetBufferIndex = idxTarget / _buffer.InternalFragmentBufferSize;
 			targetBufferOffset = idxTarget % _buffer.InternalFragmentBufferSize;
 
-			idxSource = idxSource - (length - 1);
+			idxSource = sourceBufferIndex * _buffer.InternalFragmentBufferSize + sourceBufferOffset - (length - 1);
 			sourceBufferIndex = idxSource / _buffer.InternalFragmentBufferSize;
 			sourceBufferOffset = idxSource % _buffer.InternalFragmentBufferSize;
 
