@@ -52,7 +52,7 @@ namespace GaldaTro.Orilla.Common
         public static IEnumerable<Inline> GetInlineItemsFromString(string str, bool showPopupInsteadOfNull = false)
         {
             var last = 0;
-            var regex = new Regex(@"\[(.+)\]\((.+)\)");
+            var regex = new Regex(@"\[(.+?)\]\((.+?)\)");
             var enumerator = regex.Matches(str).GetEnumerator();
             while (enumerator.MoveNext())
             {
