@@ -15,7 +15,7 @@ namespace GaldaTro.Orilla.Common
             // Ticks plus a random int form the local part. The tenant uid in hex becomes the first
             // domain label, e.g. 255 gives "@ff.msgid.example".
             var dateAndTime = DateTime.UtcNow.Ticks;
-            var messageId = new Random().Next();
+            var messageId = new Random(Guid.NewGuid().GetHashCode()).Next();
 
             return string.Format("<{0}.{1}@{2:x}.{3}>", dateAndTime, messageId, tenant.TenantUid, "msgid.example");
         }
@@ -28,7 +28,7 @@ namespace GaldaTro.Orilla.Common
 		public static string GenerateMessageId(long tenantUid)
 		{
 			var dateAndTime = DateTime.UtcNow.Ticks;
-			var messageId = new Random().Next();
+			var messageId = new Random(Guid.NewGuid().GetHashCode()).Next();
 
 			return string.Format("<{0}.{1}@{2:x}.{3}>", dateAndTime, messageId, tenantUid, "msgid.example");
 		}
