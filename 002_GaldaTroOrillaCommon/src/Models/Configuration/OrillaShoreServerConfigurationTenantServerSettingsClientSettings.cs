@@ -180,8 +180,7 @@ namespace GaldaTro.Orilla.Common.Models.Configuration
 		/// <param name="entity">The <see cref="EntityBase"/> entity to use as values for the current instance</param>
 		public override void Update(EntityBase entity)
 		{
-			// Only Username and EncryptedPassword are merged here. The three allowed lists are not
-			// copied by Update and keep their current values.
+			// Username, EncryptedPassword and the three allowed lists are merged here.
 			if (entity is OrillaShoreServerConfigurationTenantServerSettingsClientSettings o)
 			{
 				// The setters take SyncRoot again while it is already held. C# lock is re-entrant,
@@ -191,6 +190,9 @@ namespace GaldaTro.Orilla.Common.Models.Configuration
 					this.Username = o.Username;
 
 				this.EncryptedPassword = o.EncryptedPassword;
+					this.AllowedIpAddresses = o.AllowedIpAddresses;
+					this.AllowedMachineNames = o.AllowedMachineNames;
+					this.AllowedHostNames = o.AllowedHostNames;
 
 				}
 			}
