@@ -307,7 +307,7 @@ namespace GaldaTro.Orilla.Common.Models.Configuration
             outString.Append($"Port \"{this.Port}\" ");
             outString.Append("Apn \"" + this.Apn + "\" ");
             outString.Append("User \"" + this.Username + "\" ");
-            outString.Append("EncryptedPassword \"" + this.EncryptedPassword + "\" ");
+            outString.Append("EncryptedPassword \"" + (this.EncryptedPassword == null ? "" : "***") + "\" ");
             outString.Append($"ProfileId \"{this.ProfileId}\"");
             outString.Append("SerialPort \"" + this.SerialPort + "\" ");
             outString.Append("PortConfiguration \"" + this.PortConfiguration + "\" ");
