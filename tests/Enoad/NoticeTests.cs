@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
@@ -93,12 +94,24 @@ namespace GaldaTro.Orilla.Tests.Enoad
                 (n => n.ArriveDepart.Contact.Email = null, "The field Email is required."),
                 (n => n.Vessel.CompCert.ExpirationDt = null, "Comp cert: the fields Agency, IssuedDt and ExpirationDt are all required."),
                 (n => n.Voyage.VoyageType = "US to Foreign", "The field VoyageType should be one of: US to US, Foreign to US, Foreign to Saint Lawrence Seaway."),
+                (n => n.CdcList = new CdcList { Cdcs = { new Cdc { UnNumberPsn = "1203 GASOLINE", AmtNumeric = 100000000m, AmtUnit = "Tons", DestinationPlace = "At sea" } } },
+                    "The field AmtNumeric should be at most 99999999.99."),
             };
-            foreach (var c in cases)
+            // Limits read the same under a culture whose decimal separator is a comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                var notice = CompleteNotice();
-                c.Change(notice);
-                Assert.Equal(new[] { c.Message }, Messages(notice));
+                foreach (var c in cases)
+                {
+                    var notice = CompleteNotice();
+                    c.Change(notice);
+                    Assert.Equal(new[] { c.Message }, Messages(notice));
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using GaldaTro.Orilla.Enoad.Properties;
@@ -167,7 +168,7 @@ namespace GaldaTro.Orilla.Enoad.Domain
             // The amount must lie between 0 and 99999999.99 inclusive: eight integer digits and
             // two decimals, so 100000000 fails. Unlike UnNumberPsn and AmtUnit, it has no required
             // check.
-            yield return AmtNumeric.RequireMaxInclusive(decimal.Parse("99999999.99"), nameof(AmtNumeric));
+            yield return AmtNumeric.RequireMaxInclusive(decimal.Parse("99999999.99", CultureInfo.InvariantCulture), nameof(AmtNumeric));
             yield return AmtNumeric.RequireMinInclusive(decimal.Parse("0"), nameof(AmtNumeric));
 
             yield return AmtUnit.RequireNotNull(nameof(AmtUnit));
