@@ -93,6 +93,7 @@ namespace GaldaTro.Orilla.Tests.Enoad
                 (n => n.Vessel.IdNum = "90747A9", "If the value of IdType is 'IMO Number', then IdNumber should be exactly 7 digits."),
                 (n => n.ArriveDepart.Contact.Email = null, "The field Email is required."),
                 (n => n.Vessel.CompCert.ExpirationDt = null, "Comp cert: the fields Agency, IssuedDt and ExpirationDt are all required."),
+                (n => n.Vessel.FuelTypeList.FuelTypes.Add(new GaldaTro.Orilla.Enoad.Domain.FuelType()), "The field FuelTypeDesc is required."),
                 (n => n.Voyage.VoyageType = "US to Foreign", "The field VoyageType should be one of: US to US, Foreign to US, Foreign to Saint Lawrence Seaway."),
                 (n => n.CdcList = new CdcList { Cdcs = { new Cdc { UnNumberPsn = "1203 GASOLINE", AmtNumeric = 100000000m, AmtUnit = "Tons", DestinationPlace = "At sea" } } },
                     "The field AmtNumeric should be at most 99999999.99."),

@@ -549,6 +549,9 @@ namespace GaldaTro.Orilla.Enoad.Domain
             yield return ValidationHelper.RequireMinInclusive(VesselTonnage, decimal.Parse("1"), "VesselTonnage");
             yield return ValidationHelper.RequireNotNull(NewBuild, "NewBuild");
             yield return ValidationHelper.RequirePattern(NewBuild, "(Yes|No)", "NewBuild");
+            if (FuelTypeList != null)
+                foreach (var message in FuelTypeList.Validate())
+                    yield return message;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
