@@ -31,9 +31,14 @@ namespace GaldaTro.Orilla.Enoad.ViewModels
                 if (ArriveDepart.Arrive != null) ArriveViewModel = new ArriveViewModel(arriveDepart.Arrive);
             };
 
-            // Depart has no handler, so replacing Depart on the record leaves this view model
-            // pointing at the old object.
+            // Depart has its own handler, so replacing Depart on the record rebuilds this view
+            // model around the new object.
             DepartViewModel = new DepartViewModel(arriveDepart.Depart);
+            arriveDepart.PropertyChanged += (object sender, PropertyChangedEventArgs args) =>
+            {
+                if (args.PropertyName != "Depart") return;
+                if (arriveDepart.Depart != null) DepartViewModel = new DepartViewModel(arriveDepart.Depart);
+            };
 
             NextPortViewModel = new NextPortViewModel(arriveDepart.NextPort);
             // Each section has its own handler, filtered by property name, so a change to one
