@@ -95,8 +95,9 @@ namespace GaldaTro.Orilla.Tests.FileTasks
             File.WriteAllText(Path.Combine(move, "sub", "deep.txt"), "deep");
             File.WriteAllText(Path.Combine(none, "report.txt"), "not in the mask");
 
-            var dryRun = Export("dry", dry, "Dry", "none");
+            var dryRun = Export("dry", dry, "Dry", "move");
             dryRun.DryRun = true;
+            dryRun.MoveToFolderAfterExport = NewFolder();
             var moving = Export("move", move, "Move", "move");
             moving.MoveToFolderAfterExport = moved;
             moving.IncludeSubdirectories = true;
@@ -105,7 +106,7 @@ namespace GaldaTro.Orilla.Tests.FileTasks
             nothing.FileMask = "*.none";
             using (var vessel = new TestVessel(t => { t.FileExports.Add(dryRun); t.FileExports.Add(moving); t.FileExports.Add(nothing); }))
             {
-                // the dry first run records the files it finds and sends nothing
+                // the dry first run records the files it finds, sends nothing and leaves them in place
                 var tray = TrayService(vessel);
                 Assert.True(TestVessel.WaitFor(() => tray.GetImportExportLogItems(vessel.TenantUid, TaskType.FileExport, "dry").Count == 1));
                 Assert.Equal(0, tray.GetImportExportLogItems(vessel.TenantUid, TaskType.FileExport, "dry")[0].GetMetaData<int>("message_count"));

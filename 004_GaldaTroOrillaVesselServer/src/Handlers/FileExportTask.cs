@@ -330,7 +330,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
 
                     try
                     {
-                        switch (FileExport.GetAfterExportAction())
+                        switch (isInitialDryRun ? AfterExportAction.None : FileExport.GetAfterExportAction())
                         {
                             case AfterExportAction.None:
                                 break;
