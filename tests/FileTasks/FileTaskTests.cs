@@ -132,6 +132,16 @@ namespace GaldaTro.Orilla.Tests.FileTasks
             var folder = NewFolder();
             using (var vessel = new TestVessel(t => t.FileImports.Add(Import(8, folder, "*", deleteWhenProcessed: false))))
             {
+                // a mail without a From header fails on every pass, and the mails after it are still imported
+                using (var smtp = new MailKit.Net.Smtp.SmtpClient())
+                {
+                    smtp.Connect("127.0.0.1", (int)vessel.Tenant.ServerSettings.VesselServer.SmtpServer.Port, SecureSocketOptions.None);
+                    smtp.Authenticate(TestVessel.Alice, TestVessel.Password);
+                    var anonymous = new MimeMessage { Subject = "No sender", To = { MailboxAddress.Parse(TestVessel.Bob) }, Body = new TextPart("plain") { Text = "?" } };
+                    smtp.Send(anonymous, MailboxAddress.Parse(TestVessel.Alice), anonymous.To.Mailboxes);
+                    smtp.Disconnect(true);
+                }
+                Assert.True(TestVessel.WaitFor(() => Subjects(vessel).Count == 1));
                 Send(vessel, TestVessel.Alice, "First", ("first.csv", "1"));
                 Assert.True(TestVessel.WaitFor(() => File.Exists(Path.Combine(folder, "first.csv"))));
                 File.Delete(Path.Combine(folder, "first.csv"));
@@ -140,7 +150,7 @@ namespace GaldaTro.Orilla.Tests.FileTasks
                 Send(vessel, TestVessel.Alice, "Second", ("second.csv", "2"));
                 Assert.True(TestVessel.WaitFor(() => File.Exists(Path.Combine(folder, "second.csv"))));
                 Assert.False(File.Exists(Path.Combine(folder, "first.csv")));
-                Assert.Equal(new[] { "First", "Second" }, Subjects(vessel).OrderBy(s => s));
+                Assert.Equal(new[] { "First", "No sender", "Second" }, Subjects(vessel).OrderBy(s => s));
                 Assert.Equal(2, TrayService(vessel).GetImportExportLogItems(vessel.TenantUid, TaskType.FileImport, "8").Count);
             }
         }

@@ -129,6 +129,7 @@ public class FileImportTask
                     var numberOfMatches = 0;
                     for (var i = 0; i < messageCount; i++)
                     {
+                        string taskTempFolder = null;
                         try
                         {
                             var clientMessage = pop3Client.Messages[i];
@@ -168,9 +169,9 @@ public class FileImportTask
                                 continue;
                             }
 
-                            // A missing or malformed From header throws here. That aborts the
-                            // whole mailbox pass through the per-message catch, and it also stops
-                            // later messages from being handled.
+                            // A missing or malformed From header throws here. The per-message
+                            // catch then skips this message for this pass, and later messages
+                            // are still handled.
                             var senderMailAddress = new MailAddress(from);
                             if (!string.Equals(senderMailAddress.Address, FileImport.SenderAddress, StringComparison.CurrentCultureIgnoreCase))
                             {
@@ -184,7 +185,7 @@ public class FileImportTask
                             var allAttachments = new List<MimeKit.MimePart>();
                             // Each matching message gets its own temp folder, so file names from
                             // different messages cannot collide before the move.
-                            var taskTempFolder = FileSystemHelpers.GetTempFileName(OrillaFileSystemHelpers.GetOrillaVesselTenantTemporaryFolder(Tenant.TenantUid));
+                            taskTempFolder = FileSystemHelpers.GetTempFileName(OrillaFileSystemHelpers.GetOrillaVesselTenantTemporaryFolder(Tenant.TenantUid));
 
                             Log("Processing message {0}. Retrieving complete message.", messageId);
 
@@ -212,6 +213,12 @@ public class FileImportTask
                                         attachments = MoveFiles(taskTempFolder);
                                     }
                                 }
+                            }
+
+                            // Do a file operation (command) after imort when required
+                            if (!string.IsNullOrWhiteSpace(FileImport.PostImportCommand))
+                            {
+                                ExecuteFileImportCommand(FileImport.PostImportCommand);
                             }
 
                             // Now we're done... the import was successful... finally cleanup the temporary data
@@ -279,9 +286,20 @@ public class FileImportTask
                         {
                             Log("Messagehandling failed. Exception {0}", ex.Message);
                             error = true;
-                            // The first failing message stops the pass. Later messages wait for
-                            // the next pass, which comes after the short one-second retry delay.
-                            break;
+                            if (taskTempFolder != null && Directory.Exists(taskTempFolder))
+                            {
+                                try
+                                {
+                                    FileSystemHelpers.ForciblyDeleteDirectory(taskTempFolder);
+                                }
+                                catch (Exception dex)
+                                {
+                                    Logger.LogException(dex, "Exception occured during cleanup of the temporary folder.");
+                                }
+                            }
+                            // A failing message is skipped for this pass. It is retried on the
+                            // next pass, which comes after the short one-second retry delay.
+                            continue;
                         }
                     }
 
@@ -404,8 +422,8 @@ public class FileImportTask
     }
 
     /// <summary>
-    /// The post-import command runs even when there are no attachments. It runs before the files
-    /// are moved, while they are still in the temp folder.
+    /// The post-import command runs even when there are no attachments. It runs after the files
+    /// are moved to their destination.
     /// </summary>
     private void ImportFiles(List<MimeKit.MimePart> allAttachments, string TempDirectory)
     {
@@ -426,12 +444,6 @@ public class FileImportTask
         else
         {
             Log("Message has no attachments, no files to import.");
-        }
-
-        // Do a file operation (command) after imort when required
-        if (!string.IsNullOrWhiteSpace(FileImport.PostImportCommand))
-        {
-            ExecuteFileImportCommand(FileImport.PostImportCommand);
         }
     }
 
@@ -537,9 +549,10 @@ public class FileImportTask
         }
         catch (Exception ex)
         {
-            // A failed save is only logged, so the message can still be marked processed with
-            // fewer files.
+            // A failed save is logged and rethrown, so the message is not marked processed and
+            // is retried on a later pass.
             Logger.LogException(ex, "An error occurred while saving the attachment.");
+            throw;
         }
     }
 
