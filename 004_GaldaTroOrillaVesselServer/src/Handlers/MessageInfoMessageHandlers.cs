@@ -48,10 +48,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         private static DateTime ConvertToVesselTime(Message message, DateTime dateTime)
         {
             // Transfer offset between clocks, e.g. sent 12:00:00 by shore, received 12:00:05 on
-            // vessel gives 5 s, and a shore time of 11:59:00 becomes 11:58:55. Transit delay is
+            // vessel gives 5 s, and a shore time of 11:59:00 becomes 11:59:05. Transit delay is
             // folded into this offset.
             var delta = message.ReceivedAt.Subtract(message.SentAt);
-            var vesselDateTime = dateTime.Subtract(delta);
+            var vesselDateTime = dateTime.Add(delta);
 
             return vesselDateTime;
         }
