@@ -302,12 +302,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                 var messageInfoPath = Path.Combine(tenantMailboxInboxFolder, messageInfoFileName);
 
                 var key = new Tuple<long, long, string>(tenantUid, mailboxUid, messageInfo.MessageId);
-                // An existing cache entry is left in place even when it is a different object from
-                // the one being saved.
-                if (!_cache.ContainsKey(key))
-                {
-                    _cache[key] = messageInfo;
-                }
+                // The saved object replaces any other cache entry for its message id.
+                _cache[key] = messageInfo;
 
                 messageInfo.ToJsonFile(messageInfoPath, true);
             }
