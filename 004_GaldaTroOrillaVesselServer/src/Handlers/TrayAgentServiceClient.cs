@@ -121,9 +121,18 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
         }
 
         /// <summary>
-        /// Dispose is empty, so disposing this client does not close the channel.
+        /// Dispose closes the channel, or aborts it if it is faulted or cannot close cleanly.
         /// </summary>
         public void Dispose()
-        { }
+        {
+            if (State == CommunicationState.Faulted)
+            {
+                Abort();
+                return;
+            }
+            try { Close(); }
+            catch (CommunicationException) { Abort(); }
+            catch (TimeoutException) { Abort(); }
+        }
     }
 }
