@@ -14,10 +14,11 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         private IMailboxHelper mailboxHelper;
         /// <summary>
-        /// Keyed by session id; the dictionary has no locking, and every access is wrapped in a
+        /// Keyed by session id; every access is taken under syncRoot and wrapped in a
         /// catch so cache faults fall back silently.
         /// </summary>
         private Dictionary<string, MessageCache> messageCache;
+        private readonly object syncRoot = new object();
 
         public IMAPSessionMessageCache(IMailboxHelper mailboxHelper)
         {
@@ -27,6 +28,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         internal void Clear()
         {
+            lock (this.syncRoot)
             try
             {
                 foreach(var cache in this.messageCache.Values)
@@ -46,6 +48,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
         {
             try
             {
+                lock (this.syncRoot)
                 if (!string.IsNullOrEmpty(SessionId))
                 {
                     MailMessage cacheMessage = this.messageCache[SessionId]?.GetMailMessage(UID);
@@ -63,6 +66,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
         /// </summary>
         internal void FillCache(string sessionId, IEnumerable<MailMessage> messages)
         {
+            lock (this.syncRoot)
             try
             {
                 if (string.IsNullOrEmpty(sessionId)) { return; }
@@ -77,6 +81,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
         /// </summary>
         internal void ClearSessionCache(string sessionId)
         {
+            lock (this.syncRoot)
             try
             {
                 if (string.IsNullOrEmpty(sessionId)) { return; }
@@ -87,6 +92,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         internal void RemoveSessionCache(string sessionId)
         {
+            lock (this.syncRoot)
             try
             {
                 if (string.IsNullOrEmpty(sessionId)) { return; }
@@ -112,7 +118,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
             // A null sessionId makes ContainsKey throw; the catch leaves filledAt at MinValue, so
             // the result is true.
-            try { if (this.messageCache.ContainsKey(sessionId)) { filledAt = this.messageCache[sessionId].FilledAt; } }
+            try { lock (this.syncRoot) { if (this.messageCache.ContainsKey(sessionId)) { filledAt = this.messageCache[sessionId].FilledAt; } } }
             catch { /* Unable to retrieve session cache fill time. */ }
 
             if (filledAt > lastWrite) { b = false; }
