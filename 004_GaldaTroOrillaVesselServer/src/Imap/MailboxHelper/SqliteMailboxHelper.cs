@@ -37,10 +37,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         // A batch makes changes to message rows accumulate in memory and write
         // them all in one transaction when the batch ends. This is for code
-        // that makes many changes in a row, like flag updates. A batch lives
-        // on the thread that started it, and the helper is used from more than
-        // one thread, so the batch must not simply live in the helper.
-        private readonly ThreadLocal<BatchContext> _batch = new ThreadLocal<BatchContext>();
+        // that makes many changes in a row, like flag updates. A batch belongs
+        // to the async flow that started it, and the helper is used from more
+        // than one flow, so the batch must not simply live in the helper.
+        private readonly AsyncLocal<BatchContext> _batch = new AsyncLocal<BatchContext>();
 
 
         private sealed class BatchContext
@@ -128,7 +128,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         public async Task<IEnumerable<MailMessage>> GetMailMessages(ImapUser imapUser, string filename)
         {
-            return await _db.Table<MailMessage>().Where(mm => mm.FileName == filename).ToListAsync().ConfigureAwait(false);
+            return await _db.Table<MailMessage>().Where(mm => mm.FileName == filename && mm.MailboxUid == imapUser.MailboxUid).ToListAsync().ConfigureAwait(false);
         }
 
 
@@ -204,7 +204,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
             // Only updates of existing rows (Id > 0) are held in a batch; an insert needs its
             // generated id at once, so it is always written straight away.
             var batch = _batch.Value;
-            if (batch != null && mailMessage.Id > 0)
+            if (batch != null && batch.Depth > 0 && mailMessage.Id > 0)
             {
                 LogMessageAction(MessageAction.DbUpdate, mailMessage);
                 // Keyed by Id, so a later change to the same message replaces the earlier one and
@@ -255,9 +255,13 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         public Task BeginBatch()
         {
-            // Batches nest on one thread: each BeginBatch adds one to Depth, and only the
+            // Batches nest within one async flow: each BeginBatch adds one to Depth, and only the
             // outermost EndBatch writes.
-            var batch = _batch.Value ?? new BatchContext();
+            var batch = _batch.Value;
+            if (batch == null || batch.Depth <= 0)
+            {
+                batch = new BatchContext();
+            }
             batch.Depth++;
             _batch.Value = batch;
             return Task.FromResult(true);
@@ -272,7 +276,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
         public async Task<bool> EndBatch(bool commit)
         {
             var batch = _batch.Value;
-            if (batch == null)
+            if (batch == null || batch.Depth <= 0)
             {
                 return true;
             }
@@ -298,8 +302,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
 
         public async Task DeleteMessage(ImapUser user, int id)
         {
-            // The batch is read before the await, because ThreadLocal is bound to the thread and
-            // the continuation after ConfigureAwait(false) may run on another thread.
+            // The batch is read before the await.
             var batch = _batch.Value;
             // The lookup also filters on the user's mailbox, so an id from another mailbox is
             // treated as not found and nothing is deleted.
@@ -319,7 +322,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
                 User = user
             };
 
-            if (batch != null)
+            if (batch != null && batch.Depth > 0)
             {
                 // In a batch the row is only deleted at EndBatch, so reads inside the batch still
                 // see it.
@@ -1256,10 +1259,13 @@ namespace GaldaTro.Orilla.Vessel.Server.Imap.MailboxHelper
                         var fileFullPath = mailMessage.GetFullFilePath(imapUser);
                         // The manifest is only removed when the move works. Otherwise it stays and
                         // the next run imports the file again.
-                        if (FileSystemHelpers.ForciblyMoveFile(msgFile, fileFullPath, true))
+                        if (!FileSystemHelpers.ForciblyMoveFile(msgFile, fileFullPath, true))
                         {
-                            FileSystemHelpers.ForciblyDeleteFile(manifestFilePath, true);
+                            manifestsSkippedAmount++;
+                            continue;
                         }
+
+                        FileSystemHelpers.ForciblyDeleteFile(manifestFilePath, true);
                     }
 
                     // This is not awaited with ConfigureAwait(false), unlike the rest of the
