@@ -226,6 +226,11 @@ namespace GaldaTro.Orilla.Vessel.Server.Console
                 {
                     while (System.Console.KeyAvailable)
                         System.Console.ReadKey();
+                    if (_wasServiceRunning)
+                    {
+                        System.Console.WriteLine(@"Restarting Windows service...");
+                        StartService();
+                    }
                     return;
                 }
 
