@@ -137,8 +137,8 @@ namespace GaldaTro.Orilla.Vessel.Server.Service
                             if (this._started)
                             {
                                 // Retries every 2 s, killing the console instance each round,
-                                // until the lock is taken; this has no upper bound.
-                                while (mutex.Lock(TimeSpan.FromSeconds(2)) == false)
+                                // until the lock is taken or OnStop clears _started.
+                                while (this._started && (exclusive = mutex.Lock(TimeSpan.FromSeconds(2))) == false)
                                 {
                                     if (StopConsoleServer() == false)
                                     {
@@ -146,8 +146,10 @@ namespace GaldaTro.Orilla.Vessel.Server.Service
                                     }
                                 }
 
-                                log.LogProgramFlowInfoMessage("Exclusive access acquired");
-                                exclusive = true;
+                                if (exclusive)
+                                {
+                                    log.LogProgramFlowInfoMessage("Exclusive access acquired");
+                                }
                             }
 
                             // OnStop may have run while the mutex was being acquired; release it
