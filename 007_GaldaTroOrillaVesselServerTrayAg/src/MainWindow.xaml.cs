@@ -261,8 +261,7 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
       {
         bool serverIsRunning = false;
         // This loop retries every 100 ms until the settings can be read. It posts an About window
-        // on every pass, including failed ones where _settings may still be null or hold a value
-        // from an earlier read.
+        // only on the pass where the settings were read.
         while (!serverIsRunning)
         {
           try
@@ -296,6 +295,9 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
           {
             Thread.Sleep(100);
           }
+
+          if (!serverIsRunning)
+            continue;
 
           // Show the About window (on the main thread)
           Application.Current.Dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
@@ -687,12 +689,19 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
       {
         // Retrieve new background Vessel Server status
         //otherwise the status might have been outdated if a new Tray Agent window is opened
-        using (TrayAgentServiceClient client = new TrayAgentServiceClient())
+        try
         {
-          // This call discards its result. It is made only so that the server's background status
-          // reflects the messages seen while the window was open, before background polling
-          // resumes.
-          client.GetServerBackgroundStatus();
+          using (TrayAgentServiceClient client = new TrayAgentServiceClient())
+          {
+            // This call discards its result. It is made only so that the server's background status
+            // reflects the messages seen while the window was open, before background polling
+            // resumes.
+            client.GetServerBackgroundStatus();
+          }
+        }
+        catch (Exception)
+        {
+          // Ignore errors
         }
 
         // Start the background Vessel Server status timer when the window is closed
