@@ -234,14 +234,15 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
         {
             if (e.Key == Key.F5)
             {
-                // The values are reloaded from _settings, which HasUnsavedChanges has just
-                // overwritten with the GUI input. The refresh redisplays that same input.
+                // HasUnsavedChanges has just overwritten _settings with the GUI input, so after
+                // confirmation _settings is restored from the snapshot before reloading.
                 if (HasUnsavedChanges)
                 {
                     if (MessageBox.Show(this, "There are unsaved changes. If you continue with the refresh the unsaved changes will be discarded.\r\n\r\nAre you sure you want to continue?", "Unsaved changes", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
                     {
                         return;
                     }
+                    _settings = _originalJsonizedSettings.FromJson<Settings>();
                 }
 
                 LoadSettingsToGui();
@@ -370,9 +371,18 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
                         return;
                     }
 
-                    using (var client = new TrayAgentServiceClient())
+                    try
                     {
-                        client.SetBackupMode(true);
+                        using (var client = new TrayAgentServiceClient())
+                        {
+                            client.SetBackupMode(true);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(this, $"An error occurred while trying to change the backup mode:\r\n{ex.Message}", @"Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        _discardChanges = false;
+                        return;
                     }
                     break;
                 case ButtonSetAsBackupPcDeactivate:
@@ -382,9 +392,18 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
                         return;
                     }
 
-                    using (var client = new TrayAgentServiceClient())
+                    try
                     {
-                        client.SetBackupMode(false);
+                        using (var client = new TrayAgentServiceClient())
+                        {
+                            client.SetBackupMode(false);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(this, $"An error occurred while trying to change the backup mode:\r\n{ex.Message}", @"Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        _discardChanges = false;
+                        return;
                     }
                     break;
                 default:
