@@ -209,6 +209,7 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
                             return;
                         }
 
+                        DialogResult = true;
                         break;
                     case MessageBoxResult.Cancel:
                         e.Cancel = true;
