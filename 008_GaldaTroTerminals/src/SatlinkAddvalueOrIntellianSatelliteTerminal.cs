@@ -30,7 +30,15 @@ namespace GaldaTro.Terminals
         {
             // Splits on double quotes so each quoted field lands at an odd index; in a "+CGDCONT:
             // 7,"IP","apn","addr"" line the address is index 5.
-            string[] parts = response.Split('"');
+            int start = response.IndexOf("+CGDCONT: 7,");
+            if (start < 0)
+            {
+                return null;
+            }
+
+            int end = response.IndexOf('\n', start);
+            string line = end >= 0 ? response.Substring(start, end - start) : response.Substring(start);
+            string[] parts = line.Split('"');
 
             // Fewer than six parts means the address field is absent, for example a context
             // configured with an empty address.
@@ -95,14 +103,19 @@ namespace GaldaTro.Terminals
 
                 return ipAddress;
             }
+            else if (response.Contains("+CGDCONT: ") && !response.Contains("+CGDCONT: 7,"))
+            {
+                configure = true;
+                LogLine("A data connection is not configured yet.");
+            }
             else
             {
                 LogLine("Unknown response");
                 return null;
             }
 
-            // Reached only from the OK branch (configure) or the blank-address branch (already
-            // configured).
+            // Reached only from the OK or no-context-7 branches (configure) or the blank-address
+            // branch (already configured).
             if (configure)
             {
                 LogLine("Configuring the data connection...");
