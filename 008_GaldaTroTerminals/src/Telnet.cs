@@ -16,6 +16,7 @@ namespace GaldaTro.Terminals
     {
         private readonly Dart.Telnet.Telnet _telnet;
         private CancellationTokenSource _cancellationTokenSource;
+        private Task<string> _readTask;
         /// <summary>
         /// The value is in seconds; it serves both as the socket receive timeout and as the idle
         /// limit in PerformRead (30 s = 30000 ms).
@@ -144,10 +145,9 @@ namespace GaldaTro.Terminals
         public bool Connected { get { return _telnet.State != ConnectionState.Disconnected; } }
 
         /// <summary>
-        /// The token source is assigned at the start of each Read and is never reset to null, so
-        /// this stays true after the first read.
+        /// True while the background read task of the current Read has not yet completed.
         /// </summary>
-        public bool IsReading { get { return _cancellationTokenSource != null; } }
+        public bool IsReading { get { var task = _readTask; return task != null && !task.IsCompleted; } }
 
         public bool DataAvailable { get { return _telnet.NetworkStream != null && _telnet.NetworkStream.DataAvailable; } }
 
@@ -234,7 +234,7 @@ namespace GaldaTro.Terminals
 
             NotifyReading();
 
-            var asyncRead = Task<string>.Factory.StartNew(() => this.PerformRead(termination, maxInterrupts));
+            var asyncRead = _readTask = Task<string>.Factory.StartNew(() => this.PerformRead(termination, maxInterrupts));
 
             // The calling thread blocks, raising Waiting every 100 ms until the read task
             // finishes.
