@@ -39,7 +39,7 @@ namespace GaldaTro.Terminals
                 LogLine("Received error response.");
             }
             
-            response = ExecuteTelnetCommand("ATDT00881600005006", "OK|ERROR");
+            response = ExecuteTelnetCommand("ATDT00881600005006", "OK|ERROR|CONNECT");
 
             if (response.StartsWith(Environment.NewLine + "ERROR"))
             {
