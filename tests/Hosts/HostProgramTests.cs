@@ -63,7 +63,7 @@ namespace GaldaTro.Orilla.Tests.Hosts
             var logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
             var first = this.StartConsole();
             Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "first console: " + this.Output);
-            Assert.Contains($"IMAP connections on port {this._ports[2]}", ReadLog(log, logStart));
+            Assert.True(TestVessel.WaitFor(() => ReadLog(log, logStart).Contains($"IMAP connections on port {this._ports[2]}")), ReadLog(log, logStart));
 
             var second = this.StartConsole();
             Assert.True(first.WaitForExit(60000), "the second console did not stop the first: " + this.Output);
@@ -84,7 +84,7 @@ namespace GaldaTro.Orilla.Tests.Hosts
             var logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
             var service = this.Start("mono-service", $"--no-daemon \"-d:{Path.GetDirectoryName(ServiceProgram)}\" \"-l:{Path.Combine(this._root, "service.lock")}\" \"{ServiceProgram}\"");
             Assert.True(TestVessel.WaitFor(() => this.PortsListen(true), 60), "service: " + this.Output);
-            Assert.Contains($"IMAP connections on port {this._ports[2]}", ReadLog(log, logStart));
+            Assert.True(TestVessel.WaitFor(() => ReadLog(log, logStart).Contains($"IMAP connections on port {this._ports[2]}")), ReadLog(log, logStart));
 
             this.StartConsole();
             Assert.True(service.WaitForExit(60000), "the console did not stop the service: " + this.Output);
