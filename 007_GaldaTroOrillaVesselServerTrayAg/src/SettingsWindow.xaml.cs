@@ -371,16 +371,8 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
                         return;
                     }
 
-                    try
+                    if (!SetBackupMode(true))
                     {
-                        using (var client = new TrayAgentServiceClient())
-                        {
-                            client.SetBackupMode(true);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(this, $"An error occurred while trying to change the backup mode:\r\n{ex.Message}", @"Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                         _discardChanges = false;
                         return;
                     }
@@ -392,16 +384,8 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
                         return;
                     }
 
-                    try
+                    if (!SetBackupMode(false))
                     {
-                        using (var client = new TrayAgentServiceClient())
-                        {
-                            client.SetBackupMode(false);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(this, $"An error occurred while trying to change the backup mode:\r\n{ex.Message}", @"Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                         _discardChanges = false;
                         return;
                     }
@@ -414,6 +398,26 @@ namespace GaldaTro.Orilla.Vessel.Server.TrayAgent
             // The window closes after every switch, and also after the error message in the
             // default case. The new button state appears only in a new window.
             Close();
+        }
+
+        /// <summary>
+        /// Shows the error and returns false when the service cannot be reached or refuses.
+        /// </summary>
+        private bool SetBackupMode(bool activate)
+        {
+            try
+            {
+                using (var client = new TrayAgentServiceClient())
+                {
+                    client.SetBackupMode(activate);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, $"An error occurred while trying to change the backup mode:\r\n{ex.Message}", @"Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return false;
+            }
         }
     }
 }
