@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
+using FrameworkClasses.Containers;
 using FrameworkClasses.Helpers;
 using Newtonsoft.Json;
 using Xunit;
@@ -81,6 +83,27 @@ namespace GaldaTro.Orilla.Tests.FrameworkClasses
         }
 
         [Fact]
+        public void ThreadSafeListIsEnumeratedWhileAnotherThreadAddsToIt()
+        {
+            var list = new ThreadSafeList<int> { 1, 2 };
+            var seen = new List<int>();
+            foreach (int item in list)
+            {
+                seen.Add(item);
+                AddOnAnotherThread(list, item + 10);
+            }
+
+            foreach (int item in list.Where(i => i > 10))
+            {
+                seen.Add(item);
+                AddOnAnotherThread(list, item + 10);
+            }
+
+            Assert.Equal(new[] { 1, 2, 11, 12 }, seen);
+            Assert.Equal(6, list.Count);
+        }
+
+        [Fact]
         public void MovesReplaceTargetsButNeverLoseTheSource()
         {
             string source = Path.Combine(this._folder, "in", "a.msg");
@@ -119,6 +142,13 @@ namespace GaldaTro.Orilla.Tests.FrameworkClasses
             Assert.Equal("c4c9334bac560ecc979e58001b3e22fb", global::FrameworkClasses.Security.MD5.CalculateMD5Hash("<1896.697170952@dbc.mtview.ca.us>tanstaaf"));
             Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", HashHelper.GetSha256HexStringOfString("abc", new UTF8Encoding(true)));
             Assert.Equal(32, HashHelper.GetSha256BytesOfString("abc", null).Length);
+        }
+
+        private static void AddOnAnotherThread(ThreadSafeList<int> list, int item)
+        {
+            var writer = new Thread(() => list.Add(item));
+            writer.Start();
+            writer.Join();
         }
     }
 }

@@ -315,12 +315,15 @@ namespace FrameworkClasses.Containers
             }
         }
 
+        /// <summary>
+        /// Enumerates a copy made under the lock, so other threads may change the list meanwhile.
+        /// </summary>
         [TargetedPatchingOptOut("Performance critical to inline across NGen image boundaries")]
         public List<T>.Enumerator GetEnumerator()
         {
             lock (_padLock)
             {
-                return _internalList.GetEnumerator();
+                return new List<T>(_internalList).GetEnumerator();
             }
         }
 
@@ -514,7 +517,7 @@ namespace FrameworkClasses.Containers
         {
             lock (this._padLock)
             {
-                return this._internalList.GetEnumerator();
+                return new List<T>(this._internalList).GetEnumerator();
             }
         }
 
@@ -522,7 +525,7 @@ namespace FrameworkClasses.Containers
         {
             lock (this._padLock)
             {
-                return this._internalList.GetEnumerator();
+                return new List<T>(this._internalList).GetEnumerator();
             }
         }
 
