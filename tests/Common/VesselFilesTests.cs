@@ -7,6 +7,7 @@ using GaldaTro.Orilla.Common.Helpers;
 using GaldaTro.Orilla.Common.Models.Configuration;
 using GaldaTro.Orilla.Common.Models.FileManifests;
 using GaldaTro.Orilla.Common.Models.Statistics;
+using MimeKit;
 using Xunit;
 
 namespace GaldaTro.Orilla.Tests.Common
@@ -97,6 +98,17 @@ namespace GaldaTro.Orilla.Tests.Common
             Assert.True(new RetryableManifest().ToJsonFile(path));
             Assert.False(FileManifestBase.FromFile(path, out FileManifestBase _));
             Assert.False(FileManifestBase.FromFile(Path.Combine(folder, "missing.json"), out FileManifestBase _));
+        }
+
+        [Fact]
+        public void MessageSizeCountsAnInlineEmbeddedMessageByItsSerializedForm()
+        {
+            var embedded = new MimeMessage { Subject = "Forwarded", Body = new TextPart("plain") { Text = "Cargo manifest follows." } };
+            var message = new MimeMessage { Body = new Multipart("mixed") { new TextPart("plain") { Text = "See below." }, new MessagePart { Message = embedded } } };
+            var serialized = new MemoryStream();
+            embedded.WriteTo(serialized);
+
+            Assert.Equal("See below.".Length + serialized.Length, MailboxMessagingStatistics.GetMessageSize(message));
         }
 
         [Fact]

@@ -181,8 +181,12 @@ namespace GaldaTro.Orilla.Common.Models.Statistics
 						
 					using (var memoryStream = new MemoryStream())
 					{
-						var mimePart = (MimePart)mimeEntity;
-						mimePart.Content.DecodeTo(memoryStream);
+						// An inline embedded message is counted by its serialized form, as an attached one.
+						var mimePart = mimeEntity as MimePart;
+						if (mimePart is null)
+							((MessagePart)mimeEntity).Message.WriteTo(memoryStream);
+						else
+							mimePart.Content.DecodeTo(memoryStream);
 						memoryStream.Flush();
 
 						if (mimePart is TextPart)
