@@ -73,6 +73,21 @@ namespace GaldaTro.Orilla.Tests.Pop3
                     Assert.Equal(Uid(fuel), client.GetMessageUid(0));
                     client.Disconnect(true);
                 }
+
+                // an empty message file comes as an empty message, and the session goes on
+                string empty = Deliver(vessel, "Empty", "");
+                File.WriteAllBytes(empty, new byte[0]);
+                using (var client = Connect(vessel, SecureSocketOptions.None))
+                {
+                    client.Timeout = 10000;
+                    client.Authenticate(TestVessel.Alice, TestVessel.Password);
+                    using (var stream = client.GetStream(client.GetMessageUids().IndexOf(Uid(empty))))
+                    {
+                        Assert.Equal(0, stream.Length);
+                    }
+
+                    Assert.Equal(2, client.GetMessageCount());
+                }
             }
         }
 

@@ -940,7 +940,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
                     return;
 
                 case Pop3ServerSocketHandlerState.MessageContentStream:
-                    if (_bytesLeft > 0)
+                    if (_mailContentStream is object)
                     {
                         ReadFromMessageFileStream(sender, e);
                         if (_bytesLeft == 0)
@@ -1019,7 +1019,7 @@ namespace GaldaTro.Orilla.Vessel.Server.Handlers
             var buffer = new byte[n];
 
             var bytesRead = _mailContentStream.Read(buffer, 0, (int)n);
-            if (bytesRead <= 0)
+            if (bytesRead <= 0 && n > 0)
             {
                 // the stream ended before its reported length: no bytes
                 // left to send, so truncate the retrieve instead of looping forever
